@@ -1,0 +1,17 @@
+namespace SourceWaveformServices
+{
+	public enum AcclLicenseType
+	{
+		NodeLockOnlyLicense=1,
+		NodeLockFloatingLicense=2
+	}
+
+	public enum WaveformSlotStatus
+	{
+		NotLicensed,
+		Available,
+		Trial,
+		LockRequired,
+		Locked
+	}
+}

@@ -1,0 +1,896 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
+
+namespace SourceWaveformServices
+{
+	public class SourceWfmExplorer : IDisposable
+	{
+		private static bool m_initialized = false;
+		private static bool m_waveformAnalysed = false;
+		private static string m_hardwareKey = string.Empty;
+		private static bool m_binaryAnalysed = false;
+		private static ICodecBridge m_codec = null;
+		private static ProcessingState m_state = ProcessingState.Idle;
+		private static int m_connectivity = 0;
+		private static string m_currentGeneratingWfmName;
+		private static AcclLicenseType m_licenseType;
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public static bool Initialize(AcclLicenseType acclTp, int connectivity,
+				[MarshalAs(UnmanagedType.U1)]
+  bool initAgilentLicenseProvider,
+				[MarshalAs(UnmanagedType.U1)]
+  bool use_IsServerRemotely_AsFloatingLicenseFlag)
+		{
+			return InitializeCore(acclTp, connectivity, initAgilentLicenseProvider, use_IsServerRemotely_AsFloatingLicenseFlag);
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public static bool Initialize(AcclLicenseType acclTp, int connectivity,
+				[MarshalAs(UnmanagedType.U1)]
+  bool initAgilentLicenseProvider)
+		{
+			return InitializeCore(acclTp, connectivity, initAgilentLicenseProvider, false);
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public static bool Initialize(AcclLicenseType acclTp, int connectivity)
+		{
+			return InitializeCore(acclTp, connectivity, true, false);
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public static bool Finish([MarshalAs(UnmanagedType.U1)] bool finishAgilentLicenseProvider)
+		{
+			return FinishCore(finishAgilentLicenseProvider);
+		}
+
+		public static int AnalyseBinary(string binaryFile, BinaryFileInfo binaryInfo)
+		{
+			int result;
+			using (new MutexLock(LicenseManager.SyncMutex)) {
+			if (m_initialized) {
+				if (m_codec != null) {
+					if (binaryInfo != null) {
+						m_hardwareKey = string.Empty;
+						m_binaryAnalysed = false;
+						binaryInfo.FormatValid = false;
+						binaryInfo.DataLength = -1L;
+						int num = m_codec.MeasureText(binaryFile);
+						if (num == -11) {
+							for (int i = 0; i < 3; i = 1 + i) {
+								EnsureCodec();
+								num = m_codec.MeasureText(binaryFile);
+								if (num != -11) {
+									break;
+								}
+							}
+						}
+						if (num == 0) {
+							binaryInfo.FormatValid = true;
+							long num2 = m_codec.GetTotalSize() * (long)4;
+							binaryInfo.DataLength = num2 - (long)m_codec.GetDuration();
+							m_binaryAnalysed = true;
+						}
+						num = -num;
+						if (num > 0) {
+							num = (num + 10) / 10;
+						}
+						int num3 = -num;
+						result = num3;
+					} else {
+						result = -1;
+					}
+				} else {
+					result = -1;
+				}
+			} else {
+				result = -1;
+			}
+			}
+			return result;
+		}
+
+		public static int GetDecipherBinaryData(byte[] data)
+		{
+			int result;
+			using (new MutexLock(LicenseManager.SyncMutex)) {
+			if (data != null) {
+				if (data.Length > 0) {
+					if (m_initialized) {
+						if (m_codec != null) {
+							if (m_binaryAnalysed) {
+								int num = -4;
+								if (m_codec.GetTotalSize() * (long)4 >= 0L) {
+									num = m_codec.WriteBytes(data, data.Length);
+								}
+								result = num;
+							} else {
+								result = -3;
+							}
+						} else {
+							result = -2;
+						}
+					} else {
+						result = -2;
+					}
+				} else {
+					result = -1;
+				}
+			} else {
+				result = -1;
+			}
+			}
+			return result;
+		}
+
+		public static int Analyse(string wfmFile, WaveformFileInfo wfmInfo, WfmHeaderDescription hdrDscrpt, ref byte[] hdrRaw)
+		{
+			m_hardwareKey = string.Empty;
+			return AnalyseCore(wfmFile, wfmInfo, hdrDscrpt, ref hdrRaw);
+		}
+
+		public static int Analyse2(string wfmFile, WaveformFileInfo wfmInfo, WfmHeaderDescription hdrDscrpt, ref byte[] hdrRaw, string hardwareSerialNumber)
+		{
+			m_hardwareKey = hardwareSerialNumber;
+			return AnalyseCore(wfmFile, wfmInfo, hdrDscrpt, ref hdrRaw);
+		}
+
+		public static int GetDecipherIQData(short[] Idata, short[] Qdata)
+		{
+			int result;
+			using (new MutexLock(LicenseManager.SyncMutex)) {
+				if (string.IsNullOrEmpty(m_hardwareKey) || m_hardwareKey[0] == ' ')
+				{
+					AssemblyTracker.VerifyAssemblies();
+				}
+				if (Idata != null) {
+					if (Idata.Length > 0) {
+						if (Qdata != null) {
+							if (Qdata.Length > 0) {
+								if (m_initialized) {
+									if (m_codec != null) {
+										if (m_waveformAnalysed) {
+											int length = Idata.Length;
+											int length2 = Qdata.Length;
+											int num;
+											if (length < length2) {
+												num = length;
+											} else {
+												num = length2;
+											}
+											int num2 = num;
+											int num3 = m_codec.MixShortSamples(Idata, Qdata, num2);
+											if (!string.IsNullOrEmpty(m_hardwareKey)) {
+												Utility.XorArray(Idata, m_hardwareKey);
+												Utility.XorArray(Qdata, m_hardwareKey);
+											}
+											result = num3;
+										} else {
+											result = -3;
+										}
+									} else {
+										result = -2;
+									}
+								} else {
+									result = -2;
+								}
+							} else {
+								result = -1;
+							}
+						} else {
+							result = -1;
+						}
+					} else {
+						result = -1;
+					}
+				} else {
+					result = -1;
+				}
+			}
+			return result;
+		}
+
+		public static int GetDecipherIQData(double[] Idata, double[] Qdata)
+		{
+			int result;
+			using (new MutexLock(LicenseManager.SyncMutex)) {
+				if (string.IsNullOrEmpty(m_hardwareKey) || m_hardwareKey[0] == ' ')
+				{
+					AssemblyTracker.VerifyAssemblies();
+				}
+				if (Idata != null) {
+					if (Idata.Length > 0) {
+						if (Qdata != null) {
+							if (Qdata.Length > 0) {
+								if (m_initialized) {
+									if (m_codec != null) {
+										if (m_waveformAnalysed) {
+											int length = Idata.Length;
+											int length2 = Qdata.Length;
+											int num;
+											if (length < length2) {
+												num = length;
+											} else {
+												num = length2;
+											}
+											int num2 = num;
+											int num3 = m_codec.MixDoubleSamples(Idata, Qdata, num2);
+											if (!string.IsNullOrEmpty(m_hardwareKey)) {
+												Utility.XorArray(Idata, m_hardwareKey);
+												Utility.XorArray(Qdata, m_hardwareKey);
+											}
+											result = num3;
+										} else {
+											result = -3;
+										}
+									} else {
+										result = -2;
+									}
+								} else {
+									result = -2;
+								}
+							} else {
+								result = -1;
+							}
+						} else {
+							result = -1;
+						}
+					} else {
+						result = -1;
+					}
+				} else {
+					result = -1;
+				}
+			}
+			return result;
+		}
+
+		public static int GetDecipherIQData(byte[] data)
+		{
+			int result;
+			using (new MutexLock(LicenseManager.SyncMutex)) {
+				if (string.IsNullOrEmpty(m_hardwareKey) || m_hardwareKey[0] == ' ')
+				{
+					AssemblyTracker.VerifyAssemblies();
+				}
+				if (data != null) {
+					if (data.Length > 0) {
+						if (m_initialized) {
+							if (m_codec != null) {
+								if (m_waveformAnalysed) {
+									int num = -4;
+									if (m_codec.GetTotalSize() * (long)4 >= 0L) {
+										int num2 = m_codec.WriteBytes(data, data.Length);
+										if (!string.IsNullOrEmpty(m_hardwareKey)) {
+											Utility.XorArray(data, m_hardwareKey);
+										}
+										num = num2;
+									}
+									result = num;
+								} else {
+									result = -3;
+								}
+							} else {
+								result = -2;
+							}
+						} else {
+							result = -2;
+						}
+					} else {
+						result = -1;
+					}
+				} else {
+					result = -1;
+				}
+			}
+			return result;
+		}
+
+		public static int GetDecipherMarker(byte[] mkr)
+		{
+			int result;
+			using (new MutexLock(LicenseManager.SyncMutex)) {
+				if (string.IsNullOrEmpty(m_hardwareKey) || m_hardwareKey[0] == ' ')
+				{
+					AssemblyTracker.VerifyAssemblies();
+				}
+				if (mkr != null) {
+					if (mkr.Length > 0) {
+						if (m_initialized) {
+							if (m_codec != null) {
+								if (m_waveformAnalysed) {
+									int num = -4;
+									m_codec.GetTotalSize();
+									int length = mkr.Length;
+									if (length >= 0) {
+										num = m_codec.SkipBytes(mkr, length);
+									}
+									result = num;
+								} else {
+									result = -3;
+								}
+							} else {
+								result = -2;
+							}
+						} else {
+							result = -2;
+						}
+					} else {
+						result = -1;
+					}
+				} else {
+					result = -1;
+				}
+			}
+			return result;
+		}
+
+		public static int InitWaveformHeader(string outWfmFile, byte[][] rawHdrs)
+		{
+			int result;
+			using (new MutexLock(LicenseManager.SyncMutex)) {
+				AssemblyTracker.VerifyAssemblies();
+				if (m_initialized) {
+					if (m_codec != null) {
+						m_currentGeneratingWfmName = outWfmFile;
+						try {
+							File.Delete(outWfmFile);
+						} catch (Exception ex) {
+							Console.Write("Exception: ");
+							Console.WriteLine(ex.ToString());
+							int num = -1;
+							return num;
+						}
+						if (m_state != ProcessingState.Idle && m_state != ProcessingState.Completed) {
+							m_codec.Flush();
+						}
+						m_state = ProcessingState.Idle;
+						int num2 = m_codec.ProcessFrames(rawHdrs);
+						if (num2 < -1) {
+							num2 += -1;
+						}
+						if (num2 != 0) {
+							m_state = ProcessingState.Failed;
+						} else {
+							m_state = ProcessingState.HeaderReady;
+						}
+						result = num2;
+					} else {
+						result = -2;
+					}
+				} else {
+					result = -2;
+				}
+			}
+			return result;
+		}
+
+		public static int SetWaveformInfo(string infoProperty, string infoValue)
+		{
+			int result;
+			using (new MutexLock(LicenseManager.SyncMutex)) {
+				AssemblyTracker.VerifyAssemblies();
+				if (m_initialized) {
+					if (m_codec != null) {
+						if (m_state == ProcessingState.HeaderReady) {
+							int num = m_codec.ConcatText(infoProperty, infoValue);
+							if (num < -1) {
+								num += -2;
+							}
+							result = num;
+						} else {
+							result = -3;
+						}
+					} else {
+						result = -2;
+					}
+				} else {
+					result = -2;
+				}
+			}
+			return result;
+		}
+
+		public static int StartWaveform([MarshalAs(UnmanagedType.U1)] bool hasMkr, long samplePointCount)
+		{
+			int result;
+			using (new MutexLock(LicenseManager.SyncMutex)) {
+				AssemblyTracker.VerifyAssemblies();
+				if (samplePointCount > 0L) {
+					if (m_initialized) {
+						if (m_codec != null) {
+							if (m_state == ProcessingState.HeaderReady) {
+								int num = 0;
+								if (m_state == ProcessingState.HeaderReady) {
+									num = m_codec.OpenStream(m_currentGeneratingWfmName, hasMkr, samplePointCount);
+								}
+								if (num != 0) {
+									m_state = ProcessingState.Failed;
+									result = -4;
+								} else {
+									m_state = ProcessingState.Streaming;
+									result = num;
+								}
+							} else {
+								result = -3;
+							}
+						} else {
+							result = -2;
+						}
+					} else {
+						result = -2;
+					}
+				} else {
+					result = -1;
+				}
+			}
+			return result;
+		}
+
+		public static int AppendWaveformData(double[] Idata, double[] Qdata, byte[] mkr, [MarshalAs(UnmanagedType.U1)] bool finish)
+		{
+			int result;
+			using (new MutexLock(LicenseManager.SyncMutex)) {
+				AssemblyTracker.VerifyAssemblies();
+				if (Idata != null) {
+					if (Idata.Length > 0) {
+						if (Qdata != null) {
+							if (Qdata.Length > 0) {
+								if (m_initialized) {
+									if (m_codec != null) {
+										if (m_state == ProcessingState.HeaderReady || m_state == ProcessingState.Streaming) {
+											if (m_state == ProcessingState.HeaderReady) {
+												byte b2;
+												if (mkr != null) {
+													b2 = 1;
+												} else {
+													b2 = 0;
+												}
+												byte b = b2;
+												if (m_codec.OpenStream(m_currentGeneratingWfmName, (int)b != 0, -1L) != 0) {
+													m_state = ProcessingState.Failed;
+													int num = -4;
+													return num;
+												}
+											}
+											int num2 = m_codec.MixWithMask(Idata, Qdata, mkr, finish);
+											if (num2 == 0) {
+												if (finish) {
+													m_state = ProcessingState.Completed;
+												} else {
+													m_state = ProcessingState.Streaming;
+												}
+											} else {
+												num2 = -5;
+												m_state = ProcessingState.Failed;
+											}
+											result = num2;
+										} else {
+											result = -3;
+										}
+									} else {
+										result = -2;
+									}
+								} else {
+									result = -2;
+								}
+							} else {
+								result = -1;
+							}
+						} else {
+							result = -1;
+						}
+					} else {
+						result = -1;
+					}
+				} else {
+					result = -1;
+				}
+			}
+			return result;
+		}
+
+		public static int AppendWaveformData(byte[] data, byte[] mkr, [MarshalAs(UnmanagedType.U1)] bool finish)
+		{
+			int result;
+			using (new MutexLock(LicenseManager.SyncMutex)) {
+				AssemblyTracker.VerifyAssemblies();
+				if (data != null) {
+					int length = data.Length;
+					if (length > 0 && length % 4 == 0) {
+						if (m_initialized) {
+							if (m_codec != null) {
+								if (m_state == ProcessingState.HeaderReady || m_state == ProcessingState.Streaming) {
+									if (m_state == ProcessingState.HeaderReady) {
+										byte b2;
+										if (mkr != null) {
+											b2 = 1;
+										} else {
+											b2 = 0;
+										}
+										byte b = b2;
+										if (m_codec.OpenStream(m_currentGeneratingWfmName, (int)b != 0, -1L) != 0) {
+											m_state = ProcessingState.Failed;
+											int num = -4;
+											return num;
+										}
+									}
+									int num2 = m_codec.CopyWithFlag(data, mkr, finish);
+									if (num2 == 0) {
+										if (finish) {
+											m_state = ProcessingState.Completed;
+										} else {
+											m_state = ProcessingState.Streaming;
+										}
+									} else {
+										num2 = -5;
+										m_state = ProcessingState.Failed;
+									}
+									result = num2;
+								} else {
+									result = -3;
+								}
+							} else {
+								result = -2;
+							}
+						} else {
+							result = -2;
+						}
+					} else {
+						result = -1;
+					}
+				} else {
+					result = -1;
+				}
+			}
+			return result;
+		}
+
+		public static void CloseOnDecipherFile()
+		{
+			CloseCore();
+		}
+
+		public static AcclLicenseType GetAcclLicenseType()
+		{
+			return m_licenseType;
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public static bool IsAcclInitialized()
+		{
+			return m_initialized;
+		}
+
+		public static int GetConnectivity()
+		{
+			return m_connectivity;
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public static bool InitializeWaveformPackLicensing()
+		{
+			bool result = false;
+			ICodecBridge clientFactory = null;
+			LicenseGuard vaHelpers = null;
+			AssemblyTracker.VerifyAssemblies();
+			try {
+				if (m_initialized && WaveformLicenseStore.GetInstance() == null) {
+					clientFactory = CreateCodec();
+					vaHelpers = new LicenseGuard(clientFactory);
+					result = WaveformLicenseStore.Create(vaHelpers) != null;
+				}
+			} catch (Exception) {
+				result = false;
+			}
+
+			return result;
+		}
+
+		public static int ReadWaveformPackSlot(int index, ref string outStatus, ref string outTime, ref string outFilename, ref string outId)
+		{
+			int result = 0;
+			try {
+				WaveformLicenseStore wfmPackLocker = WaveformLicenseStore.GetInstance();
+				if (wfmPackLocker != null) {
+					result = wfmPackLocker.TryGetSlotInfo(index, ref outStatus, ref outTime, ref outFilename, ref outId) ? result : -1;
+				}
+			}
+			catch (NativeLoadException ex) {
+				result = (int)ex._Deleted;
+			}
+
+			return result;
+		}
+
+		public static int UpdateWaveformPackSlot(int index, string filename)
+		{
+			int result = 0;
+			try {
+				WaveformLicenseStore wfmPackLocker = WaveformLicenseStore.GetInstance();
+				if (wfmPackLocker != null) {
+					result = wfmPackLocker.UpdateSlot(index, filename) ? result : -1;
+				}
+			}
+			catch (NativeLoadException ex) {
+				result = (int)ex._Deleted;
+			}
+
+			return result;
+		}
+
+		public static int LockWaveformPackSlot(int index)
+		{
+			int result = 0;
+			try {
+				WaveformLicenseStore wfmPackLocker = WaveformLicenseStore.GetInstance();
+				if (wfmPackLocker != null) {
+					result = wfmPackLocker.LockSlot(index) ? result : -1;
+				}
+			} catch (NativeLoadException ex) {
+				result = (int)ex._Deleted;
+			}
+
+			return result;
+		}
+
+		public static int RestoreWaveformPackSlot(int index, string directoryName)
+		{
+			int result = 0;
+			try {
+				WaveformLicenseStore wfmPackLocker = WaveformLicenseStore.GetInstance();
+				if (wfmPackLocker != null) {
+					result = wfmPackLocker.RestoreSlot(index, directoryName) ? result : -1;
+				}
+			} catch (NativeLoadException ex) {
+				result = (int)ex._Deleted;
+			}
+
+			return result;
+		}
+
+		public static int UpdateAllWaveformPackTrialTimes()
+		{
+			int result = 0;
+			try {
+				WaveformLicenseStore wfmPackLocker = WaveformLicenseStore.GetInstance();
+				if (wfmPackLocker != null) {
+					wfmPackLocker.RefreshTrialSlots();
+				}
+			} catch (NativeLoadException ex) {
+				result = (int)ex._Deleted;
+			}
+
+			return result;
+		}
+
+		private SourceWfmExplorer() { }
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		private static bool EnsureCodec()
+		{
+			bool result;
+			using (new MutexLock(LicenseManager.SyncMutex)) {
+				if (!m_initialized || m_codec != null) {
+					result = false;
+				} else {
+					m_codec = CreateCodec();
+					byte b = (byte)((m_codec != null) ? 1 : 0);
+					result = (b != 0);
+				}
+			}
+			return result;
+		}
+
+		private static ICodecBridge CreateCodec()
+		{
+			ICodecBridge result;
+			using (new MutexLock(LicenseManager.SyncMutex)) {
+				ICodecBridge clientFactory = null;
+				if (m_initialized) {
+					if (m_licenseType == AcclLicenseType.NodeLockOnlyLicense) {
+						clientFactory = new HandleHolder(m_connectivity);
+					} else {
+						if (m_licenseType == AcclLicenseType.NodeLockFloatingLicense) {
+							clientFactory = new NativeDecoder(m_connectivity);
+						}
+					}
+				}
+				result = clientFactory;
+			}
+			return result;
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		private static bool InitializeCore(AcclLicenseType licenseType, int connectivity, [MarshalAs(UnmanagedType.U1)] bool initLicenseProvider, [MarshalAs(UnmanagedType.U1)] bool iserverRemotely)
+		{
+			bool result;
+			using (new MutexLock(LicenseManager.SyncMutex)) {
+				AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(SourceWfmExplorer.OnAssemblyResolve);
+				m_state = ProcessingState.Idle;
+				m_waveformAnalysed = false;
+				m_binaryAnalysed = false;
+				m_currentGeneratingWfmName = "";
+				if (m_initialized) {
+					result = false;
+				} else {
+					m_licenseType = licenseType;
+					m_connectivity = connectivity;
+					byte b = (byte)((m_licenseType == AcclLicenseType.NodeLockFloatingLicense) ? 1 : 0);
+					m_initialized = LicenseManager.Initialize((int)b != 0, initLicenseProvider, iserverRemotely);
+					result = EnsureCodec();
+				}
+			}
+			return result;
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		private static bool FinishCore([MarshalAs(UnmanagedType.U1)] bool finishLicenseProvider)
+		{
+			bool result;
+			using (new MutexLock(LicenseManager.SyncMutex)) {
+				WaveformLicenseStore.ReleaseInstance();
+				m_initialized = false;
+				m_state = ProcessingState.Idle;
+				m_waveformAnalysed = false;
+				m_binaryAnalysed = false;
+				m_currentGeneratingWfmName = "";
+				IDisposable disposable = m_codec as IDisposable;
+				if (disposable != null) {
+					disposable.Dispose();
+				}
+				m_codec = null;
+				result = LicenseManager.Shutdown(finishLicenseProvider);
+			}
+			return result;
+		}
+
+		private static int AnalyseCore(string wfmFile, WaveformFileInfo wfmInfo, WfmHeaderDescription hdrDscrpt, ref byte[] hdrRaw)
+		{
+			int result;
+			using (new MutexLock(LicenseManager.SyncMutex)) {
+				if (m_initialized) {
+					if (m_codec != null) {
+						if (wfmInfo != null) {
+							if (string.IsNullOrEmpty(m_hardwareKey) || m_hardwareKey[0] == ' ')
+							{
+								AssemblyTracker.VerifyAssemblies();
+							}
+							m_waveformAnalysed = false;
+							wfmInfo.FormatValid = false;
+							wfmInfo.HeaderLength = -1;
+							wfmInfo.IqDataLength = -1L;
+							wfmInfo.MarkerLength = -1L;
+							int num = m_codec.CompareValues(wfmFile, m_hardwareKey);
+							if (num == -11) {
+								for (int i = 0; i < 3; i = 1 + i) {
+									EnsureCodec();
+									num = m_codec.CompareValues(wfmFile, m_hardwareKey);
+									if (num != -11) {
+										break;
+									}
+								}
+							}
+							if (num == 0) {
+								int num2 = m_codec.GetState();
+								if (num2 > 0) {
+									byte[] array = hdrRaw;
+									if (array == null || array.Length < num2) {
+										hdrRaw = new byte[num2];
+									}
+									m_codec.ReadBytes(hdrRaw, num2);
+								}
+								wfmInfo.FormatValid = true;
+								wfmInfo.HeaderLength = m_codec.GetState();
+								long num3 = m_codec.GetTotalSize();
+								wfmInfo.IqDataLength = num3;
+								wfmInfo.MarkerLength = num3;
+								if (hdrDscrpt != null) {
+									hdrDscrpt.SupportsTcaLicensing = m_codec.IsReady();
+									hdrDscrpt.SampleRate = m_codec.GetDuration();
+									hdrDscrpt.Event1Routing = m_codec.GetFlags();
+									hdrDscrpt.Event2Routing = m_codec.GetMode();
+									hdrDscrpt.Event3Routing = m_codec.GetPriority();
+									hdrDscrpt.Event4Routing = m_codec.GetChannel();
+									hdrDscrpt.AlcHoldRouting = m_codec.GetLevel();
+									hdrDscrpt.AltPowerRouting = m_codec.GetStride();
+									hdrDscrpt.PulseRouting = m_codec.GetDepth();
+									hdrDscrpt.PeakPower = m_codec.GetRatio();
+									hdrDscrpt.RMS = m_codec.GetScale();
+									hdrDscrpt.RuntimeScaling = m_codec.GetGain();
+									hdrDscrpt.MarkerPolarity = m_codec.GetPort();
+									hdrDscrpt.FrequencyOffset = m_codec.GetRate();
+									hdrDscrpt.RealtimeNoiseOnOff = m_codec.GetSlot();
+									hdrDscrpt.NoiseCnRatioindB = m_codec.GetPan();
+									hdrDscrpt.CarrierBandwidth = m_codec.GetLatency();
+									hdrDscrpt.NoiseBandwidth = m_codec.GetJitter();
+									hdrDscrpt.RealtimeNoiseCarrierRmsOverride = m_codec.GetThreshold();
+									hdrDscrpt.OptimizedforPlatform = m_codec.GetWidth();
+									hdrDscrpt.DacOverflowProtectionState = m_codec.GetFormat();
+									hdrDscrpt.CarrierBitRate = m_codec.GetWeight();
+									hdrDscrpt.NoiseCnRatioFormat = m_codec.GetKind();
+									hdrDscrpt.RFOccupiedBandwidth = m_codec.GetEnergy();
+								}
+								m_waveformAnalysed = true;
+							}
+							num = -num;
+							if (num > 0) {
+								num = (num + 10) / 10;
+							}
+							int num4 = -num;
+							result = num4;
+						} else {
+							result = -1;
+						}
+					} else {
+						result = -1;
+					}
+				} else {
+					result = -1;
+				}
+			}
+			return result;
+		}
+
+		private static Assembly OnAssemblyResolve(object sender, ResolveEventArgs args)
+		{
+			Assembly result;
+			char[] separator = new char[]
+			{
+				','
+			};
+			string name = args.Name;
+			string text = name.Split(separator)[0] + ".dll";
+			Assembly executingAssembly = Assembly.GetExecutingAssembly();
+			string text2;
+			if (executingAssembly != null) {
+				text2 = Path.Combine(Path.GetDirectoryName(executingAssembly.Location), text);
+			} else {
+				text2 = Path.GetFullPath(text);
+			}
+			if (!File.Exists(text2)) {
+				result = null;
+			} else {
+				Console.Write("Resolved assembly:    ");
+				Console.WriteLine(text2);
+				Assembly assembly = Assembly.LoadFile(text2);
+				if (assembly != null) {
+					AssemblyTracker.TrackAssembly(assembly);
+				}
+				result = assembly;
+			}
+			return result;
+		}
+
+		private static void CloseCore()
+		{
+			using (new MutexLock(LicenseManager.SyncMutex)) {
+				if (m_initialized) {
+					if (m_codec != null) {
+						m_codec.Reset();
+					}
+				}
+				m_waveformAnalysed = false;
+				m_binaryAnalysed = false;
+				m_hardwareKey = string.Empty;
+			}
+		}
+
+		#region IDisposable Members
+
+		public void Dispose()
+		{
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		{
+		}
+		#endregion
+	}
+}

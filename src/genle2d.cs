@@ -1,0 +1,152 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using Keysight.Ccl.Licensing.Api.Full;
+
+internal partial class Module1 {
+  internal static sbyte SwapBytes(sbyte value) {
+    return value;
+  }
+
+  internal static short SwapBytes(short value) {
+    return (short) ((byte) ((ushort) value >> 8) | (ushort) (value << 8));
+  }
+
+  internal static ushort SwapBytes(ushort value) {
+    return (ushort) ((uint) (byte) (value >> 8) | (uint) (ushort) (value << 8));
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static bool ExplorerInitialize(
+    NativeLicenseType licenseType,
+    int option,
+    [MarshalAs(UnmanagedType.U1)]
+    bool firstFlag,
+    [MarshalAs(UnmanagedType.U1)]
+    bool secondFlag
+  ) {
+    return SourceWaveformServices.SourceWfmExplorer.Initialize((SourceWaveformServices.AcclLicenseType) licenseType, option, firstFlag, secondFlag);
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static bool ExplorerFinish([MarshalAs(UnmanagedType.U1)] bool flag) {
+    return SourceWaveformServices.SourceWfmExplorer.Finish(flag);
+  }
+
+  internal static unsafe int ExplorerSetWaveformInfo(char* first, char* second) {
+    if (first != null && second != null) {
+      string firstText = Marshal.PtrToStringUni((IntPtr) (void*) first);
+      string secondText = Marshal.PtrToStringUni((IntPtr) (void*) second);
+      return SourceWaveformServices.SourceWfmExplorer.SetWaveformInfo(firstText, secondText);
+    }
+
+    return -1;
+  }
+
+  internal static int ExplorerStartWaveform([MarshalAs(UnmanagedType.U1)] bool flag, long value) {
+    return SourceWaveformServices.SourceWfmExplorer.StartWaveform(flag, value);
+  }
+
+  internal static void CloseWaveformFile() {
+    SourceWaveformServices.SourceWfmExplorer.CloseOnDecipherFile();
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static bool InitializeLicensing() {
+    return SourceWaveformServices.SourceWfmExplorer.InitializeWaveformPackLicensing();
+  }
+
+  internal static unsafe int UpdateWaveformPackSlot(int slot, char* text) {
+    int result = -1;
+    if (text != null) {
+      string value = Marshal.PtrToStringUni((IntPtr) (void*) text);
+      result = SourceWaveformServices.SourceWfmExplorer.UpdateWaveformPackSlot(slot, value);
+    }
+
+    return result;
+  }
+
+  internal static int LockWaveformPackSlot(int slot) {
+    return SourceWaveformServices.SourceWfmExplorer.LockWaveformPackSlot(slot);
+  }
+
+  internal static unsafe int RestoreWaveformPackSlot(int slot, char* text) {
+    int result = -1;
+    if (text != null) {
+      string value = Marshal.PtrToStringUni((IntPtr) (void*) text);
+      result = SourceWaveformServices.SourceWfmExplorer.RestoreWaveformPackSlot(slot, value);
+    }
+
+    return result;
+  }
+
+  internal static int UpdateAllTrialTimes() {
+    return SourceWaveformServices.SourceWfmExplorer.UpdateAllWaveformPackTrialTimes();
+  }
+
+  internal static unsafe SizedBlock8R* CreateExplorerEx(SizedBlock8R* handle, char* name) {
+    IntPtr value = GCHandle.ToIntPtr(GCHandle.Alloc(new SourceWaveformServices.SourceWfmExplorerEx(Marshal.PtrToStringUni((IntPtr) (void*) name))));
+    *(long*) handle = value.ToInt64();
+    return handle;
+  }
+
+  internal static unsafe void DestroyExplorerEx(SizedBlock8R* handle) {
+    ReleaseExplorerEx(handle);
+  }
+
+  internal static unsafe int ExplorerExSetWaveformInfo(SizedBlock8R* handle, char* first, char* second) {
+    if (first != null && second != null) {
+      SourceWaveformServices.SourceWfmExplorerEx explorer = GetExplorerEx(*(long*) handle);
+      if (explorer == null) {
+        return -2;
+      }
+
+      string firstText = Marshal.PtrToStringUni((IntPtr) (void*) first);
+      string secondText = Marshal.PtrToStringUni((IntPtr) (void*) second);
+      return explorer.SetWaveformInfo(firstText, secondText);
+    }
+
+    return -1;
+  }
+
+  internal static unsafe int ExplorerExStartWaveform(SizedBlock8R* handle, [MarshalAs(UnmanagedType.U1)] bool flag, long value) {
+    SourceWaveformServices.SourceWfmExplorerEx explorer = GetExplorerEx(*(long*) handle);
+    if (explorer == null) {
+      return -2;
+    }
+
+    return explorer.StartWaveform(flag, value);
+  }
+
+  internal static void SetWaveformPackDigit(int digit) {
+    if (digit < 10) {
+      waveformPackDigit = (sbyte) (digit + 48);
+    } else {
+      waveformPackDigit = (sbyte) (digit + 55);
+    }
+  }
+
+  internal static IEnumerable<AgilentLicense> GetValidLicenses() {
+    IEnumerable<AgilentLicense> installed = AgilentLicenseProvider.InstalledFeatureDefinitions();
+    List<AgilentLicense> valid = new List<AgilentLicense>();
+    using (IEnumerator<AgilentLicense> enumerator = installed.GetEnumerator()) {
+      while (enumerator.MoveNext()) {
+        AgilentLicense license = enumerator.Current;
+        if (AgilentLicenseProvider.TryValidate(license.Feature, "0.0")) {
+          valid.Add(license);
+        }
+      }
+    }
+
+    return valid;
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static bool IsLockStateUndefined() {
+    if (lockState == uint.MaxValue) {
+      return true;
+    }
+
+    return lockState != 1u && lockState != 0u;
+  }
+}
