@@ -97,7 +97,7 @@ internal partial class FileDataStore : IDisposable
             min = y;
          }
       }
-      maxAbs = Math.Max(max, -min);
+      maxAbs = Math.Max(maxAbs, Math.Max(max, -min));
       CopySamplesToBytes(data, 0, writeBuffer, 0, writeBuffer.Length);
       this.WriteData(writeBuffer);
    }

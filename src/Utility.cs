@@ -60,19 +60,19 @@ internal class Utility
       {
          return;
       }
-      path = path.Replace("/", "\\");
-      if (path == "\\" || path.EndsWith(":", StringComparison.Ordinal))
+      path = path.Replace('/', Path.DirectorySeparatorChar);
+      if (path == Path.DirectorySeparatorChar.ToString() || path.EndsWith(":", StringComparison.Ordinal))
       {
          return;
       }
       try
       {
-         string fullPath = Path.GetFullPath(path).TrimEnd(new char[] { '\\' });
+         string fullPath = Path.GetFullPath(path).TrimEnd(new char[] { Path.DirectorySeparatorChar });
          if (Directory.Exists(fullPath))
          {
             return;
          }
-         int index = fullPath.LastIndexOf('\\');
+         int index = fullPath.LastIndexOf(Path.DirectorySeparatorChar);
          if (index > 0)
          {
             string parent = fullPath.Substring(0, index);

@@ -31,6 +31,22 @@ internal partial class AssemblyTracker
     static readonly List<long> m_namespace = new List<long>();
 }
 
+// Error codes of NativeLoadException; the slot calls hand them on as their (negative) return.
+internal enum StatusCode
+{
+    Unknown = -100,
+    Denied,
+    Invalid,
+    Missing,
+    Mismatch,
+    Retry,
+    Busy,
+    Misaligned,
+    Duplicate,
+    Halted,
+    Throttled
+}
+
 internal class NativeLoadException : Exception
 {
     private StatusCode m_code;

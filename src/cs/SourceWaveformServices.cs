@@ -14,4 +14,18 @@ namespace SourceWaveformServices
 		LockRequired,
 		Locked
 	}
+
+	internal enum ProcessingState
+	{
+		Idle,
+		HeaderReady,
+		Streaming,
+		Completed,
+		Failed,
+		statusIdle = Idle,
+		statusInitHdr = HeaderReady,
+		statusAppenData = Streaming,
+		statusEndWfm = Completed,
+		statusInvalid = Failed
+	}
 }

@@ -591,6 +591,22 @@ namespace SourceWaveformServices
 			return result;
 		}
 
+		public static int GetWaveformPackSummary(ref string outSummary)
+		{
+			int result = 0;
+			try {
+				WaveformLicenseStore wfmPackLocker = WaveformLicenseStore.GetInstance();
+				if (wfmPackLocker != null) {
+					outSummary = wfmPackLocker.SlotSummary;
+				}
+			}
+			catch (NativeLoadException ex) {
+				result = (int)ex.Code;
+			}
+
+			return result;
+		}
+
 		public static int ReadWaveformPackSlot(int index, ref string outStatus, ref string outTime, ref string outFilename, ref string outId)
 		{
 			int result = 0;
@@ -601,7 +617,7 @@ namespace SourceWaveformServices
 				}
 			}
 			catch (NativeLoadException ex) {
-				result = (int)ex._Deleted;
+				result = (int)ex.Code;
 			}
 
 			return result;
@@ -617,7 +633,7 @@ namespace SourceWaveformServices
 				}
 			}
 			catch (NativeLoadException ex) {
-				result = (int)ex._Deleted;
+				result = (int)ex.Code;
 			}
 
 			return result;
@@ -632,7 +648,7 @@ namespace SourceWaveformServices
 					result = wfmPackLocker.LockSlot(index) ? result : -1;
 				}
 			} catch (NativeLoadException ex) {
-				result = (int)ex._Deleted;
+				result = (int)ex.Code;
 			}
 
 			return result;
@@ -647,7 +663,7 @@ namespace SourceWaveformServices
 					result = wfmPackLocker.RestoreSlot(index, directoryName) ? result : -1;
 				}
 			} catch (NativeLoadException ex) {
-				result = (int)ex._Deleted;
+				result = (int)ex.Code;
 			}
 
 			return result;
@@ -662,7 +678,7 @@ namespace SourceWaveformServices
 					wfmPackLocker.RefreshTrialSlots();
 				}
 			} catch (NativeLoadException ex) {
-				result = (int)ex._Deleted;
+				result = (int)ex.Code;
 			}
 
 			return result;
