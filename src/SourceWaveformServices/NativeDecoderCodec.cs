@@ -284,14 +284,14 @@ internal unsafe partial class NativeDecoderBase
 
     private static int ReadHeader(string fileName, SizedBlock224* block)
     {
-        byte[] raw = new byte[sizeof(SizedBlock224)];
+        Span<byte> bytes = new Span<byte>(block, sizeof(SizedBlock224));
         long length;
         try
         {
             using (FileStream stream = File.OpenRead(fileName))
             {
                 length = stream.Length;
-                if (stream.ReadAtLeast(raw, raw.Length, false) < raw.Length)
+                if (stream.ReadAtLeast(bytes, bytes.Length, false) < bytes.Length)
                 {
                     return -20;
                 }
@@ -301,12 +301,11 @@ internal unsafe partial class NativeDecoderBase
         {
             return -30;
         }
-        Marshal.Copy(raw, 0, (IntPtr)block, raw.Length);
         if (block->Signature != Signature || block->Version != Version)
         {
             return -20;
         }
-        if (block->SampleCount < 0 || length != raw.Length + block->SampleCount * (block->HasMarkers ? 5 : 4))
+        if (block->SampleCount < 0 || length != bytes.Length + block->SampleCount * (block->HasMarkers ? 5 : 4))
         {
             return -21;
         }
