@@ -180,7 +180,7 @@ internal partial class FileDataStore : IDisposable
       CopyBytesToSamples(readBuffer, 0, data, 0, readBuffer.Length);
    }
 
-   public void WriteSamplesAt(int index, FloatPair[] data)
+   public void ReadSamplesAt(int index, FloatPair[] data)
    {
       if (data == null)
       {
@@ -242,7 +242,7 @@ internal partial class FileDataStore : IDisposable
       Debug.Assert(buffer != null);
       if (xorKey != 0)
       {
-         stream.Read(buffer, offset, count);
+         stream.ReadExactly(buffer, offset, count);
          int end = offset + count;
          for (int i = offset; i < end; i++)
          {
@@ -251,7 +251,7 @@ internal partial class FileDataStore : IDisposable
       }
       else
       {
-         stream.Read(buffer, offset, count);
+         stream.ReadExactly(buffer, offset, count);
       }
    }
 

@@ -177,7 +177,7 @@ internal unsafe partial class NativeDecoderBase
         for (long done = 0; done < count; done += Chunk)
         {
             FloatPair[] samples = new FloatPair[Math.Min(Chunk, count - done)];
-            inputStore.WriteSamplesAt((int)done, samples);
+            inputStore.ReadSamplesAt((int)done, samples);
             byte[] bytes = new byte[samples.Length * 4];
             for (int i = 0; i < samples.Length; i++)
             {

@@ -14,11 +14,10 @@ internal partial class AssemblyTracker
 {
     private static void TrackAssemblyCore( Assembly assembly )
     {
-        long Num = assembly.GetHashCode();
-        if( !m_namespace.Contains(Num) )
+        if( !m_namespace.Contains(assembly) )
         {
             TrackLocation(assembly.Location);
-            m_namespace.Add(Num);
+            m_namespace.Add(assembly);
         }
     }
 
@@ -28,7 +27,7 @@ internal partial class AssemblyTracker
     }
 
     // fields
-    static readonly List<long> m_namespace = new List<long>();
+    static readonly List<Assembly> m_namespace = new List<Assembly>();
 }
 
 // Error codes of NativeLoadException; the slot calls hand them on as their (negative) return.
@@ -179,6 +178,7 @@ internal class NativeStringHolder : NativeResourceBase, IDisposable
         if (m_buffer != IntPtr.Zero)
         {
             Marshal.FreeHGlobal(m_buffer);
+            m_buffer = IntPtr.Zero;
         }
     }
 

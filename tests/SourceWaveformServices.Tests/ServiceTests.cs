@@ -22,4 +22,14 @@ public class ServiceTests
         Assert.True(Module1.ExplorerInitialize((NativeLicenseType)licenseType, 0, true, false));
         Assert.True(Module1.ExplorerFinish(true));
     }
+
+    [Fact]
+    public unsafe void AStringHolderFreesItsStringOnceThoughDisposedTwice()
+    {
+        char* target;
+        NativeStringHolder holder = new NativeStringHolder(&target, "SampleRate");
+        Assert.Equal("SampleRate", new string(target));
+        holder.Dispose();
+        holder.Dispose();
+    }
 }

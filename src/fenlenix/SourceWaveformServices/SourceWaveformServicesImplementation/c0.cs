@@ -129,14 +129,18 @@ namespace SourceWaveformServices
 
 		public static int Analyse(string wfmFile, WaveformFileInfo wfmInfo, WfmHeaderDescription hdrDscrpt, ref byte[] hdrRaw)
 		{
+			using (new MutexLock(LicenseManager.SyncMutex)) {
 			m_hardwareKey = string.Empty;
 			return AnalyseCore(wfmFile, wfmInfo, hdrDscrpt, ref hdrRaw);
+			}
 		}
 
 		public static int Analyse2(string wfmFile, WaveformFileInfo wfmInfo, WfmHeaderDescription hdrDscrpt, ref byte[] hdrRaw, string hardwareSerialNumber)
 		{
+			using (new MutexLock(LicenseManager.SyncMutex)) {
 			m_hardwareKey = hardwareSerialNumber;
 			return AnalyseCore(wfmFile, wfmInfo, hdrDscrpt, ref hdrRaw);
+			}
 		}
 
 		public static int GetDecipherIQData(short[] Idata, short[] Qdata)
@@ -726,14 +730,15 @@ namespace SourceWaveformServices
 		{
 			bool result;
 			using (new MutexLock(LicenseManager.SyncMutex)) {
+				AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(SourceWfmExplorer.OnAssemblyResolve);
 				AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(SourceWfmExplorer.OnAssemblyResolve);
-				m_state = ProcessingState.Idle;
-				m_waveformAnalysed = false;
-				m_binaryAnalysed = false;
-				m_currentGeneratingWfmName = "";
 				if (m_initialized) {
 					result = false;
 				} else {
+					m_state = ProcessingState.Idle;
+					m_waveformAnalysed = false;
+					m_binaryAnalysed = false;
+					m_currentGeneratingWfmName = "";
 					m_licenseType = licenseType;
 					m_connectivity = connectivity;
 					byte b = (byte)((m_licenseType == AcclLicenseType.NodeLockFloatingLicense) ? 1 : 0);
