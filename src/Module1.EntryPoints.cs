@@ -84,17 +84,17 @@ internal partial class Module1 {
     return SourceWaveformServices.SourceWfmExplorer.UpdateAllWaveformPackTrialTimes();
   }
 
-  internal static unsafe SizedBlock8R* CreateExplorerEx(SizedBlock8R* handle, char* name) {
+  internal static unsafe ExplorerHandle* CreateExplorerEx(ExplorerHandle* handle, char* name) {
     IntPtr value = GCHandle.ToIntPtr(GCHandle.Alloc(new SourceWaveformServices.SourceWfmExplorerEx(Marshal.PtrToStringUni((IntPtr) (void*) name))));
     *(long*) handle = value.ToInt64();
     return handle;
   }
 
-  internal static unsafe void DestroyExplorerEx(SizedBlock8R* handle) {
+  internal static unsafe void DestroyExplorerEx(ExplorerHandle* handle) {
     ReleaseExplorerEx(handle);
   }
 
-  internal static unsafe int ExplorerExSetWaveformInfo(SizedBlock8R* handle, char* first, char* second) {
+  internal static unsafe int ExplorerExSetWaveformInfo(ExplorerHandle* handle, char* first, char* second) {
     if (first != null && second != null) {
       SourceWaveformServices.SourceWfmExplorerEx explorer = GetExplorerEx(*(long*) handle);
       if (explorer == null) {
@@ -109,7 +109,7 @@ internal partial class Module1 {
     return -1;
   }
 
-  internal static unsafe int ExplorerExStartWaveform(SizedBlock8R* handle, [MarshalAs(UnmanagedType.U1)] bool flag, long value) {
+  internal static unsafe int ExplorerExStartWaveform(ExplorerHandle* handle, [MarshalAs(UnmanagedType.U1)] bool flag, long value) {
     SourceWaveformServices.SourceWfmExplorerEx explorer = GetExplorerEx(*(long*) handle);
     if (explorer == null) {
       return -2;

@@ -8,7 +8,7 @@ internal enum NativeLicenseType {
 
 // Holds the GCHandle of a SourceWfmExplorerEx handed to a native caller.
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct SizedBlock8R {
+internal struct ExplorerHandle {
   private long value;
 }
 
@@ -24,7 +24,7 @@ internal partial class Module1 {
     return GCHandle.FromIntPtr((IntPtr) value).Target as SourceWaveformServices.SourceWfmExplorerEx;
   }
 
-  internal static unsafe void ReleaseExplorerEx(SizedBlock8R* handle) {
+  internal static unsafe void ReleaseExplorerEx(ExplorerHandle* handle) {
     long value = *(long*) handle;
     if (value != 0) {
       GCHandle explorer = GCHandle.FromIntPtr((IntPtr) value);

@@ -3,13 +3,13 @@ using System.Runtime.ExceptionServices;
 
 internal unsafe partial class NativeDecoderBase : ICodecBridge, IDisposable
 {
-    private SizedBlock4456* decoder;
-    private SizedBlock1600* parameters;
+    private CodecState* decoder;
+    private HeaderValues* parameters;
     private int instanceId;
     private bool isOpen;
     private bool disposed;
-    private SizedBlock224* header;
-    private SizedBlock1600* settings;
+    private WaveformFileHeader* header;
+    private HeaderValues* settings;
     private bool settingsActive;
     private FileDataStore inputStore;
     private FileDataStore outputStore;
@@ -20,11 +20,11 @@ internal unsafe partial class NativeDecoderBase : ICodecBridge, IDisposable
         disposed = false;
         decoder = null;
 
-        SizedBlock1600* parameterBlock = (SizedBlock1600*)Module1.AllocateMemory(1600ul);
+        HeaderValues* parameterBlock = (HeaderValues*)Module1.AllocateMemory(1600ul);
         bool parametersConstructed = false;
         try
         {
-            parameters = parameterBlock != null ? Module1.InitializeSizedBlock1600(parameterBlock) : null;
+            parameters = parameterBlock != null ? Module1.InitializeHeaderValues(parameterBlock) : null;
             parametersConstructed = true;
         }
         finally
@@ -38,11 +38,11 @@ internal unsafe partial class NativeDecoderBase : ICodecBridge, IDisposable
         isOpen = false;
         header = null;
 
-        SizedBlock1600* settingsBlock = (SizedBlock1600*)Module1.AllocateMemory(1600ul);
+        HeaderValues* settingsBlock = (HeaderValues*)Module1.AllocateMemory(1600ul);
         bool settingsConstructed = false;
         try
         {
-            settings = settingsBlock != null ? Module1.InitializeSizedBlock1600(settingsBlock) : null;
+            settings = settingsBlock != null ? Module1.InitializeHeaderValues(settingsBlock) : null;
             settingsConstructed = true;
         }
         finally
@@ -75,7 +75,7 @@ internal unsafe partial class NativeDecoderBase : ICodecBridge, IDisposable
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetState((SizedBlock4416*)decoder) : -1;
+        return isOpen ? Module1.GetState((ReaderState*)decoder) : -1;
     }
 
     public virtual long GetTotalSize()
@@ -84,14 +84,14 @@ internal unsafe partial class NativeDecoderBase : ICodecBridge, IDisposable
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetTotalSize((SizedBlock4416*)decoder) : -1L;
+        return isOpen ? Module1.GetTotalSize((ReaderState*)decoder) : -1L;
     }
 
     public virtual void Reset()
     {
         if (decoder != null)
         {
-            Module1.Reset((SizedBlock4416*)decoder);
+            Module1.Reset((ReaderState*)decoder);
         }
         isOpen = false;
     }
@@ -102,7 +102,7 @@ internal unsafe partial class NativeDecoderBase : ICodecBridge, IDisposable
         {
             isOpen = false;
         }
-        return isOpen && Module1.IsReady((SizedBlock4416*)decoder);
+        return isOpen && Module1.IsReady((ReaderState*)decoder);
     }
 
     public virtual double GetDuration()

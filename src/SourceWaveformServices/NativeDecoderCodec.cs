@@ -22,32 +22,32 @@ internal unsafe partial class NativeDecoderBase
 
     public virtual int ProcessFrames(byte[][] rawHdrs)
     {
-        Module1.InitializeSizedBlock1600(settings);
+        Module1.InitializeHeaderValues(settings);
         extraScaling = 1d;
         if (rawHdrs != null)
         {
             foreach (byte[] raw in rawHdrs)
             {
-                SizedBlock224 block;
-                if (raw == null || raw.Length < sizeof(SizedBlock224))
+                WaveformFileHeader block;
+                if (raw == null || raw.Length < sizeof(WaveformFileHeader))
                 {
                     return -1;
                 }
-                Marshal.Copy(raw, 0, (IntPtr)(&block), sizeof(SizedBlock224));
+                Marshal.Copy(raw, 0, (IntPtr)(&block), sizeof(WaveformFileHeader));
                 if (block.Signature != Signature)
                 {
                     return -1;
                 }
-                Buffer.MemoryCopy(block.Description, settings, SizedBlock224.DescriptionSize, SizedBlock224.DescriptionSize);
+                Buffer.MemoryCopy(block.Description, settings, WaveformFileHeader.DescriptionSize, WaveformFileHeader.DescriptionSize);
             }
         }
         return 0;
     }
 
     // Sets the header value named as a WfmHeaderDescription field; -1 for an unknown name or a value that does not parse.
-    private static int ApplySetting(SizedBlock1600* block, string name, string value)
+    private static int ApplySetting(HeaderValues* block, string name, string value)
     {
-        FieldInfo field = name == null ? null : typeof(SizedBlock1600).GetField(name);
+        FieldInfo field = name == null ? null : typeof(HeaderValues).GetField(name);
         double number = 0d;
         int whole = 0;
         object parsed;
@@ -80,7 +80,7 @@ internal unsafe partial class NativeDecoderBase
         }
         object boxed = *block;
         field.SetValue(boxed, parsed);
-        *block = (SizedBlock1600)boxed;
+        *block = (HeaderValues)boxed;
         return 0;
     }
 
@@ -173,7 +173,7 @@ internal unsafe partial class NativeDecoderBase
         float peak = inputStore.GetMaxAbs();
         double scale = !decoder->Scaled ? 1d : peak > 0f ? 32767d * extraScaling / peak : 0d;
         uint id = 2166136261u;
-        writer.Position = sizeof(SizedBlock224);
+        writer.Position = sizeof(WaveformFileHeader);
         for (long done = 0; done < count; done += Chunk)
         {
             FloatPair[] samples = new FloatPair[Math.Min(Chunk, count - done)];
@@ -198,15 +198,15 @@ internal unsafe partial class NativeDecoderBase
             Utility.XorArray(markers, CipherKey);
             writer.Write(markers, 0, markers.Length);
         }
-        SizedBlock224 block = default(SizedBlock224);
+        WaveformFileHeader block = default(WaveformFileHeader);
         block.Signature = Signature;
         block.Version = Version;
         block.SampleCount = count;
         block.WaveformId = id;
         block.HasMarkers = decoder->HasMarkers;
-        Buffer.MemoryCopy(settings, block.Description, SizedBlock224.DescriptionSize, SizedBlock224.DescriptionSize);
+        Buffer.MemoryCopy(settings, block.Description, WaveformFileHeader.DescriptionSize, WaveformFileHeader.DescriptionSize);
         writer.Position = 0;
-        writer.Write(new ReadOnlySpan<byte>(&block, sizeof(SizedBlock224)));
+        writer.Write(new ReadOnlySpan<byte>(&block, sizeof(WaveformFileHeader)));
         CloseStream();
     }
 
@@ -244,8 +244,8 @@ internal unsafe partial class NativeDecoderBase
         {
             return status;
         }
-        Buffer.MemoryCopy(header->Description, parameters, SizedBlock224.DescriptionSize, SizedBlock224.DescriptionSize);
-        Open(fileName, sizeof(SizedBlock224), header->SampleCount, parameters->SupportsTcaLicensing, header->HasMarkers);
+        Buffer.MemoryCopy(header->Description, parameters, WaveformFileHeader.DescriptionSize, WaveformFileHeader.DescriptionSize);
+        Open(fileName, sizeof(WaveformFileHeader), header->SampleCount, parameters->SupportsTcaLicensing, header->HasMarkers);
         return 0;
     }
 
@@ -267,7 +267,7 @@ internal unsafe partial class NativeDecoderBase
         {
             return -20;
         }
-        Module1.InitializeSizedBlock1600(parameters);
+        Module1.InitializeHeaderValues(parameters);
         Open(fileName, 0, length / 4, false, false);
         return 0;
     }
@@ -282,9 +282,9 @@ internal unsafe partial class NativeDecoderBase
         isOpen = true;
     }
 
-    private static int ReadHeader(string fileName, SizedBlock224* block)
+    private static int ReadHeader(string fileName, WaveformFileHeader* block)
     {
-        Span<byte> bytes = new Span<byte>(block, sizeof(SizedBlock224));
+        Span<byte> bytes = new Span<byte>(block, sizeof(WaveformFileHeader));
         long length;
         try
         {
@@ -318,7 +318,7 @@ internal unsafe partial class NativeDecoderBase
         {
             return -3;
         }
-        int count = Math.Min(length, sizeof(SizedBlock224));
+        int count = Math.Min(length, sizeof(WaveformFileHeader));
         Marshal.Copy((IntPtr)header, data, 0, count);
         return count;
     }
@@ -366,7 +366,7 @@ internal unsafe partial class NativeDecoderBase
         {
             return -3;
         }
-        SizedBlock4416* state = &decoder->Reader;
+        ReaderState* state = &decoder->Reader;
         int size = markers ? 1 : 4;
         long* position = markers ? &state->MarkerPosition : &state->IqPosition;
         long total = markers && !state->HasMarkers ? 0 : state->SampleCount;
@@ -397,14 +397,14 @@ internal unsafe partial class NativeDecoderBase
     // Reads the header of the named waveform: its id, whether it holds samples, and whether it leaves licensing off.
     public virtual bool ProbeDevice(string fileName, bool* nodatalicensed, bool* hasdata, uint* cookie)
     {
-        SizedBlock224 block;
+        WaveformFileHeader block;
         if (ReadHeader(fileName, &block) != 0)
         {
             return false;
         }
         *cookie = block.WaveformId;
         *hasdata = block.SampleCount > 0;
-        *nodatalicensed = !((SizedBlock1600*)block.Description)->SupportsTcaLicensing;
+        *nodatalicensed = !((HeaderValues*)block.Description)->SupportsTcaLicensing;
         return true;
     }
 
@@ -412,13 +412,13 @@ internal unsafe partial class NativeDecoderBase
     {
         if (decoder == null)
         {
-            decoder = (SizedBlock4456*)Module1.AllocateMemory((ulong)sizeof(SizedBlock4456));
-            *decoder = default(SizedBlock4456);
+            decoder = (CodecState*)Module1.AllocateMemory((ulong)sizeof(CodecState));
+            *decoder = default(CodecState);
         }
         if (header == null)
         {
-            header = (SizedBlock224*)Module1.AllocateMemory((ulong)sizeof(SizedBlock224));
-            *header = default(SizedBlock224);
+            header = (WaveformFileHeader*)Module1.AllocateMemory((ulong)sizeof(WaveformFileHeader));
+            *header = default(WaveformFileHeader);
         }
     }
 

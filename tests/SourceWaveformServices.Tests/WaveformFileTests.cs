@@ -239,7 +239,7 @@ public class WaveformFileTests : ExplorerTest
     public unsafe void FlatEntryPointsDriveAnExplorerByItsHandle()
     {
         string file = PathOf("flat.wfm");
-        SizedBlock8R handle;
+        ExplorerHandle handle;
         fixed (char* name = file)
         {
             Module1.CreateExplorerEx(&handle, name);

@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 // The values of a waveform header description (WfmHeaderDescription), field for field under the same names.
 [StructLayout(LayoutKind.Sequential, Size = 1600)]
-internal struct SizedBlock1600
+internal struct HeaderValues
 {
     public bool SupportsTcaLicensing;
     public double SampleRate;
@@ -32,7 +32,7 @@ internal struct SizedBlock1600
 
 // A waveform file's header, as it stands at the start of the file (see README.md).
 [StructLayout(LayoutKind.Sequential, Size = 224)]
-internal unsafe struct SizedBlock224
+internal unsafe struct WaveformFileHeader
 {
     public const int DescriptionSize = 200;
 
@@ -41,13 +41,13 @@ internal unsafe struct SizedBlock224
     public long SampleCount;
     public uint WaveformId;
     public bool HasMarkers;
-    // The leading bytes of the SizedBlock1600 of the header description.
+    // The leading bytes of the header description's HeaderValues.
     public fixed byte Description[DescriptionSize];
 }
 
 // The file being read: where its sections are and how far they have been read.
 [StructLayout(LayoutKind.Sequential, Size = 4416)]
-internal struct SizedBlock4416
+internal struct ReaderState
 {
     public int HeaderLength;
     public long SampleCount;
@@ -59,9 +59,9 @@ internal struct SizedBlock4416
 
 // The file being read, and the waveform being written.
 [StructLayout(LayoutKind.Sequential, Size = 4456)]
-internal struct SizedBlock4456
+internal struct CodecState
 {
-    public SizedBlock4416 Reader;
+    public ReaderState Reader;
     public long Announced;
     public bool HasMarkers;
     public bool Scaled;
@@ -69,143 +69,143 @@ internal struct SizedBlock4456
 
 internal unsafe partial class Module1
 {
-    internal static SizedBlock1600* InitializeSizedBlock1600(SizedBlock1600* block)
+    internal static HeaderValues* InitializeHeaderValues(HeaderValues* block)
     {
-        *block = default(SizedBlock1600);
+        *block = default(HeaderValues);
         return block;
     }
 
-    internal static int GetState(SizedBlock4416* block)
+    internal static int GetState(ReaderState* block)
     {
         return block->HeaderLength;
     }
 
-    internal static long GetTotalSize(SizedBlock4416* block)
+    internal static long GetTotalSize(ReaderState* block)
     {
         return block->SampleCount;
     }
 
-    internal static bool IsReady(SizedBlock4416* block)
+    internal static bool IsReady(ReaderState* block)
     {
         return block->SupportsTcaLicensing;
     }
 
-    internal static void Reset(SizedBlock4416* block)
+    internal static void Reset(ReaderState* block)
     {
-        *block = default(SizedBlock4416);
+        *block = default(ReaderState);
     }
 
-    internal static double GetDuration(SizedBlock1600* block)
+    internal static double GetDuration(HeaderValues* block)
     {
         return block->SampleRate;
     }
 
-    internal static byte GetFlags(SizedBlock1600* block)
+    internal static byte GetFlags(HeaderValues* block)
     {
         return block->Event1Routing;
     }
 
-    internal static byte GetMode(SizedBlock1600* block)
+    internal static byte GetMode(HeaderValues* block)
     {
         return block->Event2Routing;
     }
 
-    internal static byte GetPriority(SizedBlock1600* block)
+    internal static byte GetPriority(HeaderValues* block)
     {
         return block->Event3Routing;
     }
 
-    internal static byte GetChannel(SizedBlock1600* block)
+    internal static byte GetChannel(HeaderValues* block)
     {
         return block->Event4Routing;
     }
 
-    internal static byte GetLevel(SizedBlock1600* block)
+    internal static byte GetLevel(HeaderValues* block)
     {
         return block->AlcHoldRouting;
     }
 
-    internal static byte GetStride(SizedBlock1600* block)
+    internal static byte GetStride(HeaderValues* block)
     {
         return block->AltPowerRouting;
     }
 
-    internal static byte GetDepth(SizedBlock1600* block)
+    internal static byte GetDepth(HeaderValues* block)
     {
         return block->PulseRouting;
     }
 
-    internal static double GetRatio(SizedBlock1600* block)
+    internal static double GetRatio(HeaderValues* block)
     {
         return block->PeakPower;
     }
 
-    internal static double GetScale(SizedBlock1600* block)
+    internal static double GetScale(HeaderValues* block)
     {
         return block->RMS;
     }
 
-    internal static float GetGain(SizedBlock1600* block)
+    internal static float GetGain(HeaderValues* block)
     {
         return block->RuntimeScaling;
     }
 
-    internal static ushort GetPort(SizedBlock1600* block)
+    internal static ushort GetPort(HeaderValues* block)
     {
         return block->MarkerPolarity;
     }
 
-    internal static double GetRate(SizedBlock1600* block)
+    internal static double GetRate(HeaderValues* block)
     {
         return block->FrequencyOffset;
     }
 
-    internal static byte GetSlot(SizedBlock1600* block)
+    internal static byte GetSlot(HeaderValues* block)
     {
         return block->RealtimeNoiseOnOff;
     }
 
-    internal static float GetPan(SizedBlock1600* block)
+    internal static float GetPan(HeaderValues* block)
     {
         return block->NoiseCnRatioindB;
     }
 
-    internal static double GetLatency(SizedBlock1600* block)
+    internal static double GetLatency(HeaderValues* block)
     {
         return block->CarrierBandwidth;
     }
 
-    internal static double GetJitter(SizedBlock1600* block)
+    internal static double GetJitter(HeaderValues* block)
     {
         return block->NoiseBandwidth;
     }
 
-    internal static double GetThreshold(SizedBlock1600* block)
+    internal static double GetThreshold(HeaderValues* block)
     {
         return block->RealtimeNoiseCarrierRmsOverride;
     }
 
-    internal static ushort GetWidth(SizedBlock1600* block)
+    internal static ushort GetWidth(HeaderValues* block)
     {
         return block->OptimizedforPlatform;
     }
 
-    internal static byte GetFormat(SizedBlock1600* block)
+    internal static byte GetFormat(HeaderValues* block)
     {
         return block->DacOverflowProtectionState;
     }
 
-    internal static double GetWeight(SizedBlock1600* block)
+    internal static double GetWeight(HeaderValues* block)
     {
         return block->CarrierBitRate;
     }
 
-    internal static byte GetKind(SizedBlock1600* block)
+    internal static byte GetKind(HeaderValues* block)
     {
         return block->NoiseCnRatioFormat;
     }
 
-    internal static double GetEnergy(SizedBlock1600* block)
+    internal static double GetEnergy(HeaderValues* block)
     {
         return block->RFOccupiedBandwidth;
     }
