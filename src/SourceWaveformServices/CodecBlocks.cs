@@ -75,17 +75,17 @@ internal unsafe partial class Module1
         return block;
     }
 
-    internal static int GetState(ReaderState* block)
+    internal static int GetHeaderLength(ReaderState* block)
     {
         return block->HeaderLength;
     }
 
-    internal static long GetTotalSize(ReaderState* block)
+    internal static long GetSampleCount(ReaderState* block)
     {
         return block->SampleCount;
     }
 
-    internal static bool IsReady(ReaderState* block)
+    internal static bool GetSupportsTcaLicensing(ReaderState* block)
     {
         return block->SupportsTcaLicensing;
     }
@@ -95,117 +95,117 @@ internal unsafe partial class Module1
         *block = default(ReaderState);
     }
 
-    internal static double GetDuration(HeaderValues* block)
+    internal static double GetSampleRate(HeaderValues* block)
     {
         return block->SampleRate;
     }
 
-    internal static byte GetFlags(HeaderValues* block)
+    internal static byte GetEvent1Routing(HeaderValues* block)
     {
         return block->Event1Routing;
     }
 
-    internal static byte GetMode(HeaderValues* block)
+    internal static byte GetEvent2Routing(HeaderValues* block)
     {
         return block->Event2Routing;
     }
 
-    internal static byte GetPriority(HeaderValues* block)
+    internal static byte GetEvent3Routing(HeaderValues* block)
     {
         return block->Event3Routing;
     }
 
-    internal static byte GetChannel(HeaderValues* block)
+    internal static byte GetEvent4Routing(HeaderValues* block)
     {
         return block->Event4Routing;
     }
 
-    internal static byte GetLevel(HeaderValues* block)
+    internal static byte GetAlcHoldRouting(HeaderValues* block)
     {
         return block->AlcHoldRouting;
     }
 
-    internal static byte GetStride(HeaderValues* block)
+    internal static byte GetAltPowerRouting(HeaderValues* block)
     {
         return block->AltPowerRouting;
     }
 
-    internal static byte GetDepth(HeaderValues* block)
+    internal static byte GetPulseRouting(HeaderValues* block)
     {
         return block->PulseRouting;
     }
 
-    internal static double GetRatio(HeaderValues* block)
+    internal static double GetPeakPower(HeaderValues* block)
     {
         return block->PeakPower;
     }
 
-    internal static double GetScale(HeaderValues* block)
+    internal static double GetRms(HeaderValues* block)
     {
         return block->RMS;
     }
 
-    internal static float GetGain(HeaderValues* block)
+    internal static float GetRuntimeScaling(HeaderValues* block)
     {
         return block->RuntimeScaling;
     }
 
-    internal static ushort GetPort(HeaderValues* block)
+    internal static ushort GetMarkerPolarity(HeaderValues* block)
     {
         return block->MarkerPolarity;
     }
 
-    internal static double GetRate(HeaderValues* block)
+    internal static double GetFrequencyOffset(HeaderValues* block)
     {
         return block->FrequencyOffset;
     }
 
-    internal static byte GetSlot(HeaderValues* block)
+    internal static byte GetRealtimeNoiseOnOff(HeaderValues* block)
     {
         return block->RealtimeNoiseOnOff;
     }
 
-    internal static float GetPan(HeaderValues* block)
+    internal static float GetNoiseCnRatioInDb(HeaderValues* block)
     {
         return block->NoiseCnRatioindB;
     }
 
-    internal static double GetLatency(HeaderValues* block)
+    internal static double GetCarrierBandwidth(HeaderValues* block)
     {
         return block->CarrierBandwidth;
     }
 
-    internal static double GetJitter(HeaderValues* block)
+    internal static double GetNoiseBandwidth(HeaderValues* block)
     {
         return block->NoiseBandwidth;
     }
 
-    internal static double GetThreshold(HeaderValues* block)
+    internal static double GetRealtimeNoiseCarrierRmsOverride(HeaderValues* block)
     {
         return block->RealtimeNoiseCarrierRmsOverride;
     }
 
-    internal static ushort GetWidth(HeaderValues* block)
+    internal static ushort GetOptimizedForPlatform(HeaderValues* block)
     {
         return block->OptimizedforPlatform;
     }
 
-    internal static byte GetFormat(HeaderValues* block)
+    internal static byte GetDacOverflowProtectionState(HeaderValues* block)
     {
         return block->DacOverflowProtectionState;
     }
 
-    internal static double GetWeight(HeaderValues* block)
+    internal static double GetCarrierBitRate(HeaderValues* block)
     {
         return block->CarrierBitRate;
     }
 
-    internal static byte GetKind(HeaderValues* block)
+    internal static byte GetNoiseCnRatioFormat(HeaderValues* block)
     {
         return block->NoiseCnRatioFormat;
     }
 
-    internal static double GetEnergy(HeaderValues* block)
+    internal static double GetRFOccupiedBandwidth(HeaderValues* block)
     {
         return block->RFOccupiedBandwidth;
     }

@@ -69,22 +69,22 @@ internal unsafe partial class NativeDecoderBase : ICodecBridge, IDisposable
         }
     }
 
-    public virtual int GetState()
+    public virtual int GetHeaderLength()
     {
         if (decoder == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetState((ReaderState*)decoder) : -1;
+        return isOpen ? Module1.GetHeaderLength((ReaderState*)decoder) : -1;
     }
 
-    public virtual long GetTotalSize()
+    public virtual long GetSampleCount()
     {
         if (decoder == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetTotalSize((ReaderState*)decoder) : -1L;
+        return isOpen ? Module1.GetSampleCount((ReaderState*)decoder) : -1L;
     }
 
     public virtual void Reset()
@@ -96,220 +96,220 @@ internal unsafe partial class NativeDecoderBase : ICodecBridge, IDisposable
         isOpen = false;
     }
 
-    public virtual bool IsReady()
+    public virtual bool GetSupportsTcaLicensing()
     {
         if (decoder == null)
         {
             isOpen = false;
         }
-        return isOpen && Module1.IsReady((ReaderState*)decoder);
+        return isOpen && Module1.GetSupportsTcaLicensing((ReaderState*)decoder);
     }
 
-    public virtual double GetDuration()
+    public virtual double GetSampleRate()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetDuration(parameters) : 0d;
+        return isOpen ? Module1.GetSampleRate(parameters) : 0d;
     }
 
-    public virtual byte GetFlags()
+    public virtual byte GetEvent1Routing()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetFlags(parameters) : (byte)0;
+        return isOpen ? Module1.GetEvent1Routing(parameters) : (byte)0;
     }
 
-    public virtual byte GetMode()
+    public virtual byte GetEvent2Routing()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetMode(parameters) : (byte)0;
+        return isOpen ? Module1.GetEvent2Routing(parameters) : (byte)0;
     }
 
-    public virtual byte GetPriority()
+    public virtual byte GetEvent3Routing()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetPriority(parameters) : (byte)0;
+        return isOpen ? Module1.GetEvent3Routing(parameters) : (byte)0;
     }
 
-    public virtual byte GetChannel()
+    public virtual byte GetEvent4Routing()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetChannel(parameters) : (byte)0;
+        return isOpen ? Module1.GetEvent4Routing(parameters) : (byte)0;
     }
 
-    public virtual byte GetLevel()
+    public virtual byte GetAlcHoldRouting()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetLevel(parameters) : (byte)0;
+        return isOpen ? Module1.GetAlcHoldRouting(parameters) : (byte)0;
     }
 
-    public virtual byte GetStride()
+    public virtual byte GetAltPowerRouting()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetStride(parameters) : (byte)0;
+        return isOpen ? Module1.GetAltPowerRouting(parameters) : (byte)0;
     }
 
-    public virtual byte GetDepth()
+    public virtual byte GetPulseRouting()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetDepth(parameters) : (byte)0;
+        return isOpen ? Module1.GetPulseRouting(parameters) : (byte)0;
     }
 
-    public virtual double GetRatio()
+    public virtual double GetPeakPower()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetRatio(parameters) : 0d;
+        return isOpen ? Module1.GetPeakPower(parameters) : 0d;
     }
 
-    public virtual double GetScale()
+    public virtual double GetRms()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetScale(parameters) : 0d;
+        return isOpen ? Module1.GetRms(parameters) : 0d;
     }
 
-    public virtual float GetGain()
+    public virtual float GetRuntimeScaling()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetGain(parameters) : 0f;
+        return isOpen ? Module1.GetRuntimeScaling(parameters) : 0f;
     }
 
-    public virtual ushort GetPort()
+    public virtual ushort GetMarkerPolarity()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetPort(parameters) : (ushort)0;
+        return isOpen ? Module1.GetMarkerPolarity(parameters) : (ushort)0;
     }
 
-    public virtual double GetRate()
+    public virtual double GetFrequencyOffset()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetRate(parameters) : 0d;
+        return isOpen ? Module1.GetFrequencyOffset(parameters) : 0d;
     }
 
-    public virtual byte GetSlot()
+    public virtual byte GetRealtimeNoiseOnOff()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetSlot(parameters) : (byte)0;
+        return isOpen ? Module1.GetRealtimeNoiseOnOff(parameters) : (byte)0;
     }
 
-    public virtual float GetPan()
+    public virtual float GetNoiseCnRatioInDb()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetPan(parameters) : 0f;
+        return isOpen ? Module1.GetNoiseCnRatioInDb(parameters) : 0f;
     }
 
-    public virtual double GetLatency()
+    public virtual double GetCarrierBandwidth()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetLatency(parameters) : 0d;
+        return isOpen ? Module1.GetCarrierBandwidth(parameters) : 0d;
     }
 
-    public virtual double GetJitter()
+    public virtual double GetNoiseBandwidth()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetJitter(parameters) : 0d;
+        return isOpen ? Module1.GetNoiseBandwidth(parameters) : 0d;
     }
 
-    public virtual double GetThreshold()
+    public virtual double GetRealtimeNoiseCarrierRmsOverride()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetThreshold(parameters) : 0d;
+        return isOpen ? Module1.GetRealtimeNoiseCarrierRmsOverride(parameters) : 0d;
     }
 
-    public virtual ushort GetWidth()
+    public virtual ushort GetOptimizedForPlatform()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetWidth(parameters) : (ushort)0;
+        return isOpen ? Module1.GetOptimizedForPlatform(parameters) : (ushort)0;
     }
 
-    public virtual byte GetFormat()
+    public virtual byte GetDacOverflowProtectionState()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetFormat(parameters) : (byte)0;
+        return isOpen ? Module1.GetDacOverflowProtectionState(parameters) : (byte)0;
     }
 
-    public virtual double GetWeight()
+    public virtual double GetCarrierBitRate()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetWeight(parameters) : 0d;
+        return isOpen ? Module1.GetCarrierBitRate(parameters) : 0d;
     }
 
-    public virtual byte GetKind()
+    public virtual byte GetNoiseCnRatioFormat()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetKind(parameters) : (byte)0;
+        return isOpen ? Module1.GetNoiseCnRatioFormat(parameters) : (byte)0;
     }
 
-    public virtual double GetEnergy()
+    public virtual double GetRFOccupiedBandwidth()
     {
         if (parameters == null)
         {
             isOpen = false;
         }
-        return isOpen ? Module1.GetEnergy(parameters) : 0d;
+        return isOpen ? Module1.GetRFOccupiedBandwidth(parameters) : 0d;
     }
 
     protected virtual bool TryProcessBlock(NativeDescriptor* descriptor, sbyte* data, int offset, int length)
@@ -327,7 +327,7 @@ internal unsafe partial class NativeDecoderBase : ICodecBridge, IDisposable
         return false;
     }
 
-    public virtual int ConcatText(string name, string value)
+    public virtual int SetInfo(string name, string value)
     {
         double scaling = 0d;
         if (name == "ExtraScaling")

@@ -20,7 +20,7 @@ internal unsafe partial class NativeDecoderBase
     private string sourcePath;
     private FileStream writer;
 
-    public virtual int ProcessFrames(byte[][] rawHdrs)
+    public virtual int InitHeader(byte[][] rawHdrs)
     {
         Module1.InitializeHeaderValues(settings);
         extraScaling = 1d;
@@ -106,7 +106,7 @@ internal unsafe partial class NativeDecoderBase
         return 0;
     }
 
-    public virtual int MixWithMask(double[] idata, double[] qdata, byte[] mkr, bool finish)
+    public virtual int AppendData(double[] idata, double[] qdata, byte[] mkr, bool finish)
     {
         FloatPair[] samples = new FloatPair[Math.Min(idata.Length, qdata.Length)];
         for (int i = 0; i < samples.Length; i++)
@@ -118,7 +118,7 @@ internal unsafe partial class NativeDecoderBase
         return AppendSamples(samples, mkr, finish);
     }
 
-    public virtual int CopyWithFlag(byte[] data, byte[] mkr, bool finish)
+    public virtual int AppendData(byte[] data, byte[] mkr, bool finish)
     {
         FloatPair[] samples = new FloatPair[data.Length / 4];
         for (int i = 0; i < samples.Length; i++)
@@ -235,7 +235,7 @@ internal unsafe partial class NativeDecoderBase
         settingsActive = false;
     }
 
-    public virtual int CompareValues(string fileName, string key)
+    public virtual int OpenWaveform(string fileName, string key)
     {
         Reset();
         EnsureBlocks();
@@ -250,7 +250,7 @@ internal unsafe partial class NativeDecoderBase
     }
 
     // A binary file is an IQ section alone, with no header.
-    public virtual int MeasureText(string fileName)
+    public virtual int OpenBinary(string fileName)
     {
         long length;
         Reset();
@@ -312,7 +312,7 @@ internal unsafe partial class NativeDecoderBase
         return 0;
     }
 
-    public virtual int ReadBytes(byte[] data, int length)
+    public virtual int ReadRawHeader(byte[] data, int length)
     {
         if (!isOpen)
         {
@@ -323,7 +323,7 @@ internal unsafe partial class NativeDecoderBase
         return count;
     }
 
-    public virtual int MixShortSamples(short[] idata, short[] qdata, int count)
+    public virtual int ReadIQ(short[] idata, short[] qdata, int count)
     {
         byte[] bytes = new byte[count * 4];
         int read = ReadSection(false, bytes, count);
@@ -335,11 +335,11 @@ internal unsafe partial class NativeDecoderBase
         return read;
     }
 
-    public virtual int MixDoubleSamples(double[] idata, double[] qdata, int count)
+    public virtual int ReadIQ(double[] idata, double[] qdata, int count)
     {
         short[] isamples = new short[count];
         short[] qsamples = new short[count];
-        int read = MixShortSamples(isamples, qsamples, count);
+        int read = ReadIQ(isamples, qsamples, count);
         for (int i = 0; i < read; i++)
         {
             idata[i] = isamples[i] / 32767d;
@@ -348,12 +348,12 @@ internal unsafe partial class NativeDecoderBase
         return read;
     }
 
-    public virtual int WriteBytes(byte[] data, int length)
+    public virtual int ReadIQ(byte[] data, int length)
     {
         return ReadSection(false, data, length / 4);
     }
 
-    public virtual int SkipBytes(byte[] mkr, int length)
+    public virtual int ReadMarkers(byte[] mkr, int length)
     {
         return ReadSection(true, mkr, length);
     }

@@ -59,11 +59,11 @@ namespace SourceWaveformServices
 						m_binaryAnalysed = false;
 						binaryInfo.FormatValid = false;
 						binaryInfo.DataLength = -1L;
-						int num = m_codec.MeasureText(binaryFile);
+						int num = m_codec.OpenBinary(binaryFile);
 						if (num == -11) {
 							for (int i = 0; i < 3; i = 1 + i) {
 								EnsureCodec();
-								num = m_codec.MeasureText(binaryFile);
+								num = m_codec.OpenBinary(binaryFile);
 								if (num != -11) {
 									break;
 								}
@@ -71,8 +71,8 @@ namespace SourceWaveformServices
 						}
 						if (num == 0) {
 							binaryInfo.FormatValid = true;
-							long num2 = m_codec.GetTotalSize() * (long)4;
-							binaryInfo.DataLength = num2 - (long)m_codec.GetDuration();
+							long num2 = m_codec.GetSampleCount() * (long)4;
+							binaryInfo.DataLength = num2 - (long)m_codec.GetSampleRate();
 							m_binaryAnalysed = true;
 						}
 						num = -num;
@@ -104,8 +104,8 @@ namespace SourceWaveformServices
 						if (m_codec != null) {
 							if (m_binaryAnalysed) {
 								int num = -4;
-								if (m_codec.GetTotalSize() * (long)4 >= 0L) {
-									num = m_codec.WriteBytes(data, data.Length);
+								if (m_codec.GetSampleCount() * (long)4 >= 0L) {
+									num = m_codec.ReadIQ(data, data.Length);
 								}
 								result = num;
 							} else {
@@ -167,7 +167,7 @@ namespace SourceWaveformServices
 												num = length2;
 											}
 											int num2 = num;
-											int num3 = m_codec.MixShortSamples(Idata, Qdata, num2);
+											int num3 = m_codec.ReadIQ(Idata, Qdata, num2);
 											if (!string.IsNullOrEmpty(m_hardwareKey)) {
 												Utility.XorArray(Idata, m_hardwareKey);
 												Utility.XorArray(Qdata, m_hardwareKey);
@@ -222,7 +222,7 @@ namespace SourceWaveformServices
 												num = length2;
 											}
 											int num2 = num;
-											int num3 = m_codec.MixDoubleSamples(Idata, Qdata, num2);
+											int num3 = m_codec.ReadIQ(Idata, Qdata, num2);
 											if (!string.IsNullOrEmpty(m_hardwareKey)) {
 												Utility.XorArray(Idata, m_hardwareKey);
 												Utility.XorArray(Qdata, m_hardwareKey);
@@ -267,8 +267,8 @@ namespace SourceWaveformServices
 							if (m_codec != null) {
 								if (m_waveformAnalysed) {
 									int num = -4;
-									if (m_codec.GetTotalSize() * (long)4 >= 0L) {
-										int num2 = m_codec.WriteBytes(data, data.Length);
+									if (m_codec.GetSampleCount() * (long)4 >= 0L) {
+										int num2 = m_codec.ReadIQ(data, data.Length);
 										if (!string.IsNullOrEmpty(m_hardwareKey)) {
 											Utility.XorArray(data, m_hardwareKey);
 										}
@@ -308,10 +308,10 @@ namespace SourceWaveformServices
 							if (m_codec != null) {
 								if (m_waveformAnalysed) {
 									int num = -4;
-									m_codec.GetTotalSize();
+									m_codec.GetSampleCount();
 									int length = mkr.Length;
 									if (length >= 0) {
-										num = m_codec.SkipBytes(mkr, length);
+										num = m_codec.ReadMarkers(mkr, length);
 									}
 									result = num;
 								} else {
@@ -353,7 +353,7 @@ namespace SourceWaveformServices
 							m_codec.Flush();
 						}
 						m_state = ProcessingState.Idle;
-						int num2 = m_codec.ProcessFrames(rawHdrs);
+						int num2 = m_codec.InitHeader(rawHdrs);
 						if (num2 < -1) {
 							num2 += -1;
 						}
@@ -381,7 +381,7 @@ namespace SourceWaveformServices
 				if (m_initialized) {
 					if (m_codec != null) {
 						if (m_state == ProcessingState.HeaderReady) {
-							int num = m_codec.ConcatText(infoProperty, infoValue);
+							int num = m_codec.SetInfo(infoProperty, infoValue);
 							if (num < -1) {
 								num += -2;
 							}
@@ -461,7 +461,7 @@ namespace SourceWaveformServices
 													return num;
 												}
 											}
-											int num2 = m_codec.MixWithMask(Idata, Qdata, mkr, finish);
+											int num2 = m_codec.AppendData(Idata, Qdata, mkr, finish);
 											if (num2 == 0) {
 												if (finish) {
 													m_state = ProcessingState.Completed;
@@ -523,7 +523,7 @@ namespace SourceWaveformServices
 											return num;
 										}
 									}
-									int num2 = m_codec.CopyWithFlag(data, mkr, finish);
+									int num2 = m_codec.AppendData(data, mkr, finish);
 									if (num2 == 0) {
 										if (finish) {
 											m_state = ProcessingState.Completed;
@@ -786,55 +786,55 @@ namespace SourceWaveformServices
 							wfmInfo.HeaderLength = -1;
 							wfmInfo.IqDataLength = -1L;
 							wfmInfo.MarkerLength = -1L;
-							int num = m_codec.CompareValues(wfmFile, m_hardwareKey);
+							int num = m_codec.OpenWaveform(wfmFile, m_hardwareKey);
 							if (num == -11) {
 								for (int i = 0; i < 3; i = 1 + i) {
 									EnsureCodec();
-									num = m_codec.CompareValues(wfmFile, m_hardwareKey);
+									num = m_codec.OpenWaveform(wfmFile, m_hardwareKey);
 									if (num != -11) {
 										break;
 									}
 								}
 							}
 							if (num == 0) {
-								int num2 = m_codec.GetState();
+								int num2 = m_codec.GetHeaderLength();
 								if (num2 > 0) {
 									byte[] array = hdrRaw;
 									if (array == null || array.Length < num2) {
 										hdrRaw = new byte[num2];
 									}
-									m_codec.ReadBytes(hdrRaw, num2);
+									m_codec.ReadRawHeader(hdrRaw, num2);
 								}
 								wfmInfo.FormatValid = true;
-								wfmInfo.HeaderLength = m_codec.GetState();
-								long num3 = m_codec.GetTotalSize();
+								wfmInfo.HeaderLength = m_codec.GetHeaderLength();
+								long num3 = m_codec.GetSampleCount();
 								wfmInfo.IqDataLength = num3;
 								wfmInfo.MarkerLength = num3;
 								if (hdrDscrpt != null) {
-									hdrDscrpt.SupportsTcaLicensing = m_codec.IsReady();
-									hdrDscrpt.SampleRate = m_codec.GetDuration();
-									hdrDscrpt.Event1Routing = m_codec.GetFlags();
-									hdrDscrpt.Event2Routing = m_codec.GetMode();
-									hdrDscrpt.Event3Routing = m_codec.GetPriority();
-									hdrDscrpt.Event4Routing = m_codec.GetChannel();
-									hdrDscrpt.AlcHoldRouting = m_codec.GetLevel();
-									hdrDscrpt.AltPowerRouting = m_codec.GetStride();
-									hdrDscrpt.PulseRouting = m_codec.GetDepth();
-									hdrDscrpt.PeakPower = m_codec.GetRatio();
-									hdrDscrpt.RMS = m_codec.GetScale();
-									hdrDscrpt.RuntimeScaling = m_codec.GetGain();
-									hdrDscrpt.MarkerPolarity = m_codec.GetPort();
-									hdrDscrpt.FrequencyOffset = m_codec.GetRate();
-									hdrDscrpt.RealtimeNoiseOnOff = m_codec.GetSlot();
-									hdrDscrpt.NoiseCnRatioindB = m_codec.GetPan();
-									hdrDscrpt.CarrierBandwidth = m_codec.GetLatency();
-									hdrDscrpt.NoiseBandwidth = m_codec.GetJitter();
-									hdrDscrpt.RealtimeNoiseCarrierRmsOverride = m_codec.GetThreshold();
-									hdrDscrpt.OptimizedforPlatform = m_codec.GetWidth();
-									hdrDscrpt.DacOverflowProtectionState = m_codec.GetFormat();
-									hdrDscrpt.CarrierBitRate = m_codec.GetWeight();
-									hdrDscrpt.NoiseCnRatioFormat = m_codec.GetKind();
-									hdrDscrpt.RFOccupiedBandwidth = m_codec.GetEnergy();
+									hdrDscrpt.SupportsTcaLicensing = m_codec.GetSupportsTcaLicensing();
+									hdrDscrpt.SampleRate = m_codec.GetSampleRate();
+									hdrDscrpt.Event1Routing = m_codec.GetEvent1Routing();
+									hdrDscrpt.Event2Routing = m_codec.GetEvent2Routing();
+									hdrDscrpt.Event3Routing = m_codec.GetEvent3Routing();
+									hdrDscrpt.Event4Routing = m_codec.GetEvent4Routing();
+									hdrDscrpt.AlcHoldRouting = m_codec.GetAlcHoldRouting();
+									hdrDscrpt.AltPowerRouting = m_codec.GetAltPowerRouting();
+									hdrDscrpt.PulseRouting = m_codec.GetPulseRouting();
+									hdrDscrpt.PeakPower = m_codec.GetPeakPower();
+									hdrDscrpt.RMS = m_codec.GetRms();
+									hdrDscrpt.RuntimeScaling = m_codec.GetRuntimeScaling();
+									hdrDscrpt.MarkerPolarity = m_codec.GetMarkerPolarity();
+									hdrDscrpt.FrequencyOffset = m_codec.GetFrequencyOffset();
+									hdrDscrpt.RealtimeNoiseOnOff = m_codec.GetRealtimeNoiseOnOff();
+									hdrDscrpt.NoiseCnRatioindB = m_codec.GetNoiseCnRatioInDb();
+									hdrDscrpt.CarrierBandwidth = m_codec.GetCarrierBandwidth();
+									hdrDscrpt.NoiseBandwidth = m_codec.GetNoiseBandwidth();
+									hdrDscrpt.RealtimeNoiseCarrierRmsOverride = m_codec.GetRealtimeNoiseCarrierRmsOverride();
+									hdrDscrpt.OptimizedforPlatform = m_codec.GetOptimizedForPlatform();
+									hdrDscrpt.DacOverflowProtectionState = m_codec.GetDacOverflowProtectionState();
+									hdrDscrpt.CarrierBitRate = m_codec.GetCarrierBitRate();
+									hdrDscrpt.NoiseCnRatioFormat = m_codec.GetNoiseCnRatioFormat();
+									hdrDscrpt.RFOccupiedBandwidth = m_codec.GetRFOccupiedBandwidth();
 								}
 								m_waveformAnalysed = true;
 							}

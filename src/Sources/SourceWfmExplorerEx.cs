@@ -124,7 +124,7 @@ namespace SourceWaveformServices
                     return -3;
 
                 int wrcLen = Math.Min(Idata.Length, Qdata.Length);
-                int retVal = wfmObj.MixShortSamples(Idata, Qdata, wrcLen);
+                int retVal = wfmObj.ReadIQ(Idata, Qdata, wrcLen);
                 return retVal;
             }
         }	//-----
@@ -155,7 +155,7 @@ namespace SourceWaveformServices
                     return -3;
 
                 int wrcLen = Math.Min(Idata.Length, Qdata.Length);
-                int retVal = wfmObj.MixDoubleSamples(Idata, Qdata, wrcLen);
+                int retVal = wfmObj.ReadIQ(Idata, Qdata, wrcLen);
                 return retVal;
             }
         }	//-----
@@ -182,9 +182,9 @@ namespace SourceWaveformServices
                 if( !m_isAnalysed )
                     return -3;
 
-                if( wfmObj.GetTotalSize() * 4 < 0 )
+                if( wfmObj.GetSampleCount() * 4 < 0 )
                     return -4;
-                int     retVal = m_ifObj.WriteBytes(data, data.Length);
+                int     retVal = m_ifObj.ReadIQ(data, data.Length);
                 return retVal;
             }
         }	//-----
@@ -209,7 +209,7 @@ namespace SourceWaveformServices
                     return -2;
                 if( !m_isAnalysed )
                     return -3;
-                wfmObj.GetTotalSize();
+                wfmObj.GetSampleCount();
 
                 int wrcLen = mkr.Length;
                 if( wrcLen < 0 )      
@@ -217,7 +217,7 @@ namespace SourceWaveformServices
 
                 int     retVal;
 
-                retVal = m_ifObj.SkipBytes(mkr, wrcLen);
+                retVal = m_ifObj.ReadMarkers(mkr, wrcLen);
 
                 return retVal;
             }
@@ -256,7 +256,7 @@ namespace SourceWaveformServices
                     m_ifObj.Flush();
                 }
                 m_curWfmStatus = ProcessingState.statusIdle;
-                int retVal = m_ifObj.ProcessFrames(rawHdrs);
+                int retVal = m_ifObj.InitHeader(rawHdrs);
                 if( retVal < -1 )
                     retVal += -1;
                 if( retVal != 0 )
@@ -313,7 +313,7 @@ namespace SourceWaveformServices
                 if( m_curWfmStatus != ProcessingState.statusInitHdr )  
                     return -3;        
 
-                int retVal = wfmObj.ConcatText(infoProperty, infoValue);
+                int retVal = wfmObj.SetInfo(infoProperty, infoValue);
                 if( retVal < -1 )
                     retVal += -2;
 
@@ -353,7 +353,7 @@ namespace SourceWaveformServices
                 }
             
                 int retVal;
-                retVal = m_ifObj.MixWithMask(Idata, Qdata, mkr, finish);
+                retVal = m_ifObj.AppendData(Idata, Qdata, mkr, finish);
                 if( retVal == 0 )
                 {
                     // 若在最后，则标记为结束
@@ -405,7 +405,7 @@ namespace SourceWaveformServices
                 }
             
                 int retVal;
-                retVal = m_ifObj.CopyWithFlag(data, mkr, finish);
+                retVal = m_ifObj.AppendData(data, mkr, finish);
                 if( retVal == 0 )
                 {
                     // 若在最后，则标记为结束
@@ -482,10 +482,10 @@ namespace SourceWaveformServices
                 ifObj.HeaderLength = -1;
                 ifObj.IqDataLength = -1;
                 ifObj.MarkerLength = -1;
-                int sts = m_ifObj.CompareValues(m_WfmPath, String.Empty);
+                int sts = m_ifObj.OpenWaveform(m_WfmPath, String.Empty);
                 if( sts == 0 )
                 {   // 是合法操作句柄对象 
-                    int headLen = m_ifObj.GetState();
+                    int headLen = m_ifObj.GetHeaderLength();
                     if(headLen > 0)
                     {
                         // 预准备头数据
@@ -494,40 +494,40 @@ namespace SourceWaveformServices
                         if( hdr == null || hdr.Length < headLen )
                             hdrRaw = new byte[headLen];
 
-                        m_ifObj.ReadBytes(hdrRaw, headLen);
+                        m_ifObj.ReadRawHeader(hdrRaw, headLen);
                     }
                     // 先共有的
                     ifObj.FormatValid = true;
-                    ifObj.HeaderLength = m_ifObj.GetState();
-                    long	dataLen = m_ifObj.GetTotalSize();
+                    ifObj.HeaderLength = m_ifObj.GetHeaderLength();
+                    long	dataLen = m_ifObj.GetSampleCount();
                     ifObj.IqDataLength = dataLen;
                     ifObj.MarkerLength = dataLen;
                     // 波形头中的描述...
                     if( hdrObj != null )
                     {
-                        hdrObj.SupportsTcaLicensing = m_ifObj.IsReady();
-                        hdrObj.SampleRate = m_ifObj.GetDuration();
-                        hdrObj.Event1Routing = m_ifObj.GetFlags();
-                        hdrObj.Event2Routing = m_ifObj.GetMode();
-                        hdrObj.Event3Routing = m_ifObj.GetPriority();
-                        hdrObj.Event4Routing = m_ifObj.GetChannel();
-                        hdrObj.AlcHoldRouting = m_ifObj.GetLevel();
-                        hdrObj.AltPowerRouting = m_ifObj.GetStride();
-                        hdrObj.PulseRouting = m_ifObj.GetDepth();
-                        hdrObj.PeakPower = m_ifObj.GetRatio();
-                        hdrObj.RMS = m_ifObj.GetScale();
-                        hdrObj.RuntimeScaling = m_ifObj.GetGain();
-                        hdrObj.MarkerPolarity = m_ifObj.GetPort();
-                        hdrObj.FrequencyOffset = m_ifObj.GetRate();
-                        hdrObj.RealtimeNoiseOnOff = m_ifObj.GetSlot();
-                        hdrObj.NoiseCnRatioindB = m_ifObj.GetPan();
-                        hdrObj.CarrierBandwidth = m_ifObj.GetLatency();
-                        hdrObj.NoiseBandwidth = m_ifObj.GetJitter();
-                        hdrObj.RealtimeNoiseCarrierRmsOverride = m_ifObj.GetThreshold();
-                        hdrObj.OptimizedforPlatform = m_ifObj.GetWidth();
-                        hdrObj.DacOverflowProtectionState = m_ifObj.GetFormat();
-                        hdrObj.CarrierBitRate = m_ifObj.GetWeight();
-                        hdrObj.NoiseCnRatioFormat = m_ifObj.GetKind();
+                        hdrObj.SupportsTcaLicensing = m_ifObj.GetSupportsTcaLicensing();
+                        hdrObj.SampleRate = m_ifObj.GetSampleRate();
+                        hdrObj.Event1Routing = m_ifObj.GetEvent1Routing();
+                        hdrObj.Event2Routing = m_ifObj.GetEvent2Routing();
+                        hdrObj.Event3Routing = m_ifObj.GetEvent3Routing();
+                        hdrObj.Event4Routing = m_ifObj.GetEvent4Routing();
+                        hdrObj.AlcHoldRouting = m_ifObj.GetAlcHoldRouting();
+                        hdrObj.AltPowerRouting = m_ifObj.GetAltPowerRouting();
+                        hdrObj.PulseRouting = m_ifObj.GetPulseRouting();
+                        hdrObj.PeakPower = m_ifObj.GetPeakPower();
+                        hdrObj.RMS = m_ifObj.GetRms();
+                        hdrObj.RuntimeScaling = m_ifObj.GetRuntimeScaling();
+                        hdrObj.MarkerPolarity = m_ifObj.GetMarkerPolarity();
+                        hdrObj.FrequencyOffset = m_ifObj.GetFrequencyOffset();
+                        hdrObj.RealtimeNoiseOnOff = m_ifObj.GetRealtimeNoiseOnOff();
+                        hdrObj.NoiseCnRatioindB = m_ifObj.GetNoiseCnRatioInDb();
+                        hdrObj.CarrierBandwidth = m_ifObj.GetCarrierBandwidth();
+                        hdrObj.NoiseBandwidth = m_ifObj.GetNoiseBandwidth();
+                        hdrObj.RealtimeNoiseCarrierRmsOverride = m_ifObj.GetRealtimeNoiseCarrierRmsOverride();
+                        hdrObj.OptimizedforPlatform = m_ifObj.GetOptimizedForPlatform();
+                        hdrObj.DacOverflowProtectionState = m_ifObj.GetDacOverflowProtectionState();
+                        hdrObj.CarrierBitRate = m_ifObj.GetCarrierBitRate();
+                        hdrObj.NoiseCnRatioFormat = m_ifObj.GetNoiseCnRatioFormat();
                     }
 
                     m_isAnalysed = true;

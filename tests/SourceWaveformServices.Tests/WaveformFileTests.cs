@@ -206,7 +206,7 @@ public class WaveformFileTests : ExplorerTest
         Assert.Equal(0, SourceWfmExplorer.InitWaveformHeader(unfinished, null));
         Assert.Equal(0, SourceWfmExplorer.AppendWaveformData(new double[] { 1, -1 }, new double[] { 0, 0 }, null, false));
         Assert.Equal(0, SourceWfmExplorer.InitWaveformHeader(PathOf("next.wfm"), null));
-        // ExtraScaling is taken, though the call answers as ConcatText has it.
+        // ExtraScaling is taken, though the call answers as SetInfo has it.
         Assert.Equal(-5, SourceWfmExplorer.SetWaveformInfo("ExtraScaling", "0.5"));
         Assert.Equal(0, SourceWfmExplorer.AppendWaveformData(new double[] { 2 }, new double[] { 0 }, null, true));
 
