@@ -1,9 +1,8 @@
-using System.Net.Sockets;
 using System.Runtime.ExceptionServices;
 
-internal class HandleHolder : NativeDecoderBase
+internal class NodeLockDecoder : NativeDecoderBase
 {
-	public HandleHolder(int handle) : base(handle)
+	public NodeLockDecoder(int id) : base(id)
 	{
 	}
 

@@ -10,9 +10,9 @@ internal unsafe partial class NativeDecoderBase : ICodecBridge, IDisposable
     private bool disposed;
     private WaveformFileHeader* header;
     private HeaderValues* settings;
-    private bool settingsActive;
-    private FileDataStore inputStore;
-    private FileDataStore outputStore;
+    private bool writing;
+    private FileDataStore sampleStore;
+    private FileDataStore markerStore;
     private double extraScaling;
 
     public NativeDecoderBase(int id)
@@ -53,7 +53,7 @@ internal unsafe partial class NativeDecoderBase : ICodecBridge, IDisposable
             }
         }
 
-        settingsActive = false;
+        writing = false;
         instanceId = id;
         extraScaling = 1d;
     }
@@ -65,7 +65,7 @@ internal unsafe partial class NativeDecoderBase : ICodecBridge, IDisposable
             ReleaseNative();
             disposed = true;
             isOpen = false;
-            settingsActive = false;
+            writing = false;
         }
     }
 

@@ -97,12 +97,12 @@ internal unsafe partial class NativeDecoderBase
         {
             return -30;
         }
-        inputStore = new FileDataStore(Guid.NewGuid().ToString("N") + ".iq", StoreKey);
-        outputStore = new FileDataStore(Guid.NewGuid().ToString("N") + ".mkr", StoreKey);
+        sampleStore = new FileDataStore(Guid.NewGuid().ToString("N") + ".iq", StoreKey);
+        markerStore = new FileDataStore(Guid.NewGuid().ToString("N") + ".mkr", StoreKey);
         decoder->Announced = count;
         decoder->HasMarkers = hasMarkers;
         decoder->Scaled = false;
-        settingsActive = true;
+        writing = true;
         return 0;
     }
 
@@ -131,7 +131,7 @@ internal unsafe partial class NativeDecoderBase
 
     private int AppendSamples(FloatPair[] samples, byte[] mkr, bool finish)
     {
-        if (decoder->Announced > 0 && inputStore.GetSampleCount() + samples.Length > decoder->Announced)
+        if (decoder->Announced > 0 && sampleStore.GetSampleCount() + samples.Length > decoder->Announced)
         {
             return -1;
         }
@@ -146,9 +146,9 @@ internal unsafe partial class NativeDecoderBase
             {
                 Array.Copy(mkr, markers, markers.Length);
             }
-            outputStore.WriteBytes(markers);
+            markerStore.WriteBytes(markers);
         }
-        inputStore.WriteSamples(samples);
+        sampleStore.WriteSamples(samples);
         if (finish)
         {
             FinishStream();
@@ -159,7 +159,7 @@ internal unsafe partial class NativeDecoderBase
     // Completes a waveform left unfinished with what it has.
     public virtual void Flush()
     {
-        if (settingsActive)
+        if (writing)
         {
             FinishStream();
         }
@@ -169,15 +169,15 @@ internal unsafe partial class NativeDecoderBase
     // and ExtraScaling), and the markers; the waveform id is a checksum (FNV-1a) of the IQ data.
     private void FinishStream()
     {
-        long count = inputStore.GetSampleCount();
-        float peak = inputStore.GetMaxAbs();
+        long count = sampleStore.GetSampleCount();
+        float peak = sampleStore.GetMaxAbs();
         double scale = !decoder->Scaled ? 1d : peak > 0f ? 32767d * extraScaling / peak : 0d;
         uint id = 2166136261u;
         writer.Position = sizeof(WaveformFileHeader);
         for (long done = 0; done < count; done += Chunk)
         {
             FloatPair[] samples = new FloatPair[Math.Min(Chunk, count - done)];
-            inputStore.ReadSamplesAt((int)done, samples);
+            sampleStore.ReadSamplesAt((int)done, samples);
             byte[] bytes = new byte[samples.Length * 4];
             for (int i = 0; i < samples.Length; i++)
             {
@@ -194,7 +194,7 @@ internal unsafe partial class NativeDecoderBase
         for (long done = 0; decoder->HasMarkers && done < count; done += Chunk)
         {
             byte[] markers = new byte[Math.Min(Chunk, count - done)];
-            outputStore.ReadBytesAt((int)done, markers);
+            markerStore.ReadBytesAt((int)done, markers);
             Utility.XorArray(markers, CipherKey);
             writer.Write(markers, 0, markers.Length);
         }
@@ -222,17 +222,17 @@ internal unsafe partial class NativeDecoderBase
             writer.Close();
             writer = null;
         }
-        if (inputStore != null)
+        if (sampleStore != null)
         {
-            inputStore.Dispose();
-            inputStore = null;
+            sampleStore.Dispose();
+            sampleStore = null;
         }
-        if (outputStore != null)
+        if (markerStore != null)
         {
-            outputStore.Dispose();
-            outputStore = null;
+            markerStore.Dispose();
+            markerStore = null;
         }
-        settingsActive = false;
+        writing = false;
     }
 
     public virtual int OpenWaveform(string fileName, string key)

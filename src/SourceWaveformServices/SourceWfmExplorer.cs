@@ -713,7 +713,7 @@ namespace SourceWaveformServices
 				ICodecBridge clientFactory = null;
 				if (m_initialized) {
 					if (m_licenseType == AcclLicenseType.NodeLockOnlyLicense) {
-						clientFactory = new HandleHolder(m_connectivity);
+						clientFactory = new NodeLockDecoder(m_connectivity);
 					} else {
 						if (m_licenseType == AcclLicenseType.NodeLockFloatingLicense) {
 							clientFactory = new NativeDecoder(m_connectivity);

@@ -553,7 +553,7 @@ namespace SourceWaveformServices
 
                 // 依授权方式来选择相应的实例对象使用的授权类
                 if( SourceWfmExplorer.GetAcclLicenseType() == AcclLicenseType.NodeLockOnlyLicense )
-                    ifObj = new HandleHolder(SourceWfmExplorer.GetConnectivity());
+                    ifObj = new NodeLockDecoder(SourceWfmExplorer.GetConnectivity());
                 else if( SourceWfmExplorer.GetAcclLicenseType() == AcclLicenseType.NodeLockFloatingLicense )
                     ifObj = new NativeDecoder(SourceWfmExplorer.GetConnectivity());
                 else

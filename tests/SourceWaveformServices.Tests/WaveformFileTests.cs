@@ -227,7 +227,7 @@ public class WaveformFileTests : ExplorerTest
         bool noDataLicensed = true;
         bool hasData = false;
         uint id = 0;
-        LicenseGuard guard = new LicenseGuard(new HandleHolder(0));
+        LicenseGuard guard = new LicenseGuard(new NodeLockDecoder(0));
         Assert.True(guard.TryQuerySource(file, &noDataLicensed, &hasData, &id));
         Assert.False(noDataLicensed);
         Assert.True(hasData);
