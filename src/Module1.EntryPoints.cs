@@ -19,32 +19,32 @@ internal partial class Module1 {
   [return: MarshalAs(UnmanagedType.U1)]
   internal static bool ExplorerInitialize(
     NativeLicenseType licenseType,
-    int option,
+    int connectivity,
     [MarshalAs(UnmanagedType.U1)]
-    bool firstFlag,
+    bool initLicenseProvider,
     [MarshalAs(UnmanagedType.U1)]
-    bool secondFlag
+    bool serverRemotely
   ) {
-    return SourceWaveformServices.SourceWfmExplorer.Initialize((SourceWaveformServices.AcclLicenseType) licenseType, option, firstFlag, secondFlag);
+    return SourceWaveformServices.SourceWfmExplorer.Initialize((SourceWaveformServices.AcclLicenseType) licenseType, connectivity, initLicenseProvider, serverRemotely);
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static bool ExplorerFinish([MarshalAs(UnmanagedType.U1)] bool flag) {
-    return SourceWaveformServices.SourceWfmExplorer.Finish(flag);
+  internal static bool ExplorerFinish([MarshalAs(UnmanagedType.U1)] bool finishLicenseProvider) {
+    return SourceWaveformServices.SourceWfmExplorer.Finish(finishLicenseProvider);
   }
 
-  internal static unsafe int ExplorerSetWaveformInfo(char* first, char* second) {
-    if (first != null && second != null) {
-      string firstText = Marshal.PtrToStringUni((IntPtr) (void*) first);
-      string secondText = Marshal.PtrToStringUni((IntPtr) (void*) second);
-      return SourceWaveformServices.SourceWfmExplorer.SetWaveformInfo(firstText, secondText);
+  internal static unsafe int ExplorerSetWaveformInfo(char* infoProperty, char* infoValue) {
+    if (infoProperty != null && infoValue != null) {
+      string property = Marshal.PtrToStringUni((IntPtr) infoProperty);
+      string value = Marshal.PtrToStringUni((IntPtr) infoValue);
+      return SourceWaveformServices.SourceWfmExplorer.SetWaveformInfo(property, value);
     }
 
     return -1;
   }
 
-  internal static int ExplorerStartWaveform([MarshalAs(UnmanagedType.U1)] bool flag, long value) {
-    return SourceWaveformServices.SourceWfmExplorer.StartWaveform(flag, value);
+  internal static int ExplorerStartWaveform([MarshalAs(UnmanagedType.U1)] bool hasMkr, long samplePointCount) {
+    return SourceWaveformServices.SourceWfmExplorer.StartWaveform(hasMkr, samplePointCount);
   }
 
   internal static void CloseWaveformFile() {
@@ -56,10 +56,10 @@ internal partial class Module1 {
     return SourceWaveformServices.SourceWfmExplorer.InitializeWaveformPackLicensing();
   }
 
-  internal static unsafe int UpdateWaveformPackSlot(int slot, char* text) {
+  internal static unsafe int UpdateWaveformPackSlot(int slot, char* filename) {
     int result = -1;
-    if (text != null) {
-      string value = Marshal.PtrToStringUni((IntPtr) (void*) text);
+    if (filename != null) {
+      string value = Marshal.PtrToStringUni((IntPtr) filename);
       result = SourceWaveformServices.SourceWfmExplorer.UpdateWaveformPackSlot(slot, value);
     }
 
@@ -70,10 +70,10 @@ internal partial class Module1 {
     return SourceWaveformServices.SourceWfmExplorer.LockWaveformPackSlot(slot);
   }
 
-  internal static unsafe int RestoreWaveformPackSlot(int slot, char* text) {
+  internal static unsafe int RestoreWaveformPackSlot(int slot, char* directoryName) {
     int result = -1;
-    if (text != null) {
-      string value = Marshal.PtrToStringUni((IntPtr) (void*) text);
+    if (directoryName != null) {
+      string value = Marshal.PtrToStringUni((IntPtr) directoryName);
       result = SourceWaveformServices.SourceWfmExplorer.RestoreWaveformPackSlot(slot, value);
     }
 
@@ -84,8 +84,8 @@ internal partial class Module1 {
     return SourceWaveformServices.SourceWfmExplorer.UpdateAllWaveformPackTrialTimes();
   }
 
-  internal static unsafe ExplorerHandle* CreateExplorerEx(ExplorerHandle* handle, char* name) {
-    IntPtr value = GCHandle.ToIntPtr(GCHandle.Alloc(new SourceWaveformServices.SourceWfmExplorerEx(Marshal.PtrToStringUni((IntPtr) (void*) name))));
+  internal static unsafe ExplorerHandle* CreateExplorerEx(ExplorerHandle* handle, char* wfmFile) {
+    IntPtr value = GCHandle.ToIntPtr(GCHandle.Alloc(new SourceWaveformServices.SourceWfmExplorerEx(Marshal.PtrToStringUni((IntPtr) wfmFile))));
     *(long*) handle = value.ToInt64();
     return handle;
   }
@@ -94,28 +94,28 @@ internal partial class Module1 {
     ReleaseExplorerEx(handle);
   }
 
-  internal static unsafe int ExplorerExSetWaveformInfo(ExplorerHandle* handle, char* first, char* second) {
-    if (first != null && second != null) {
+  internal static unsafe int ExplorerExSetWaveformInfo(ExplorerHandle* handle, char* infoProperty, char* infoValue) {
+    if (infoProperty != null && infoValue != null) {
       SourceWaveformServices.SourceWfmExplorerEx explorer = GetExplorerEx(*(long*) handle);
       if (explorer == null) {
         return -2;
       }
 
-      string firstText = Marshal.PtrToStringUni((IntPtr) (void*) first);
-      string secondText = Marshal.PtrToStringUni((IntPtr) (void*) second);
-      return explorer.SetWaveformInfo(firstText, secondText);
+      string property = Marshal.PtrToStringUni((IntPtr) infoProperty);
+      string value = Marshal.PtrToStringUni((IntPtr) infoValue);
+      return explorer.SetWaveformInfo(property, value);
     }
 
     return -1;
   }
 
-  internal static unsafe int ExplorerExStartWaveform(ExplorerHandle* handle, [MarshalAs(UnmanagedType.U1)] bool flag, long value) {
+  internal static unsafe int ExplorerExStartWaveform(ExplorerHandle* handle, [MarshalAs(UnmanagedType.U1)] bool hasMkr, long samplePointCount) {
     SourceWaveformServices.SourceWfmExplorerEx explorer = GetExplorerEx(*(long*) handle);
     if (explorer == null) {
       return -2;
     }
 
-    return explorer.StartWaveform(flag, value);
+    return explorer.StartWaveform(hasMkr, samplePointCount);
   }
 
   internal static void SetWaveformPackDigit(int digit) {
