@@ -59,28 +59,27 @@ namespace SourceWaveformServices
 						m_binaryAnalysed = false;
 						binaryInfo.FormatValid = false;
 						binaryInfo.DataLength = -1L;
-						int num = m_codec.OpenBinary(binaryFile);
-						if (num == -11) {
-							for (int i = 0; i < 3; i = 1 + i) {
+						int status = m_codec.OpenBinary(binaryFile);
+						if (status == -11) {
+							for (int i = 0; i < 3; i++) {
 								EnsureCodec();
-								num = m_codec.OpenBinary(binaryFile);
-								if (num != -11) {
+								status = m_codec.OpenBinary(binaryFile);
+								if (status != -11) {
 									break;
 								}
 							}
 						}
-						if (num == 0) {
+						if (status == 0) {
 							binaryInfo.FormatValid = true;
-							long num2 = m_codec.GetSampleCount() * (long)4;
-							binaryInfo.DataLength = num2 - (long)m_codec.GetSampleRate();
+							long length = m_codec.GetSampleCount() * 4;
+							binaryInfo.DataLength = length - (long)m_codec.GetSampleRate();
 							m_binaryAnalysed = true;
 						}
-						num = -num;
-						if (num > 0) {
-							num = (num + 10) / 10;
+						status = -status;
+						if (status > 0) {
+							status = (status + 10) / 10;
 						}
-						int num3 = -num;
-						result = num3;
+						result = -status;
 					} else {
 						result = -1;
 					}
@@ -103,11 +102,11 @@ namespace SourceWaveformServices
 					if (m_initialized) {
 						if (m_codec != null) {
 							if (m_binaryAnalysed) {
-								int num = -4;
-								if (m_codec.GetSampleCount() * (long)4 >= 0L) {
-									num = m_codec.ReadIQ(data, data.Length);
+								int read = -4;
+								if (m_codec.GetSampleCount() * 4 >= 0L) {
+									read = m_codec.ReadIQ(data, data.Length);
 								}
-								result = num;
+								result = read;
 							} else {
 								result = -3;
 							}
@@ -158,21 +157,13 @@ namespace SourceWaveformServices
 								if (m_initialized) {
 									if (m_codec != null) {
 										if (m_waveformAnalysed) {
-											int length = Idata.Length;
-											int length2 = Qdata.Length;
-											int num;
-											if (length < length2) {
-												num = length;
-											} else {
-												num = length2;
-											}
-											int num2 = num;
-											int num3 = m_codec.ReadIQ(Idata, Qdata, num2);
+											int count = Math.Min(Idata.Length, Qdata.Length);
+											int read = m_codec.ReadIQ(Idata, Qdata, count);
 											if (!string.IsNullOrEmpty(m_hardwareKey)) {
 												Utility.XorArray(Idata, m_hardwareKey);
 												Utility.XorArray(Qdata, m_hardwareKey);
 											}
-											result = num3;
+											result = read;
 										} else {
 											result = -3;
 										}
@@ -213,21 +204,13 @@ namespace SourceWaveformServices
 								if (m_initialized) {
 									if (m_codec != null) {
 										if (m_waveformAnalysed) {
-											int length = Idata.Length;
-											int length2 = Qdata.Length;
-											int num;
-											if (length < length2) {
-												num = length;
-											} else {
-												num = length2;
-											}
-											int num2 = num;
-											int num3 = m_codec.ReadIQ(Idata, Qdata, num2);
+											int count = Math.Min(Idata.Length, Qdata.Length);
+											int read = m_codec.ReadIQ(Idata, Qdata, count);
 											if (!string.IsNullOrEmpty(m_hardwareKey)) {
 												Utility.XorArray(Idata, m_hardwareKey);
 												Utility.XorArray(Qdata, m_hardwareKey);
 											}
-											result = num3;
+											result = read;
 										} else {
 											result = -3;
 										}
@@ -266,15 +249,14 @@ namespace SourceWaveformServices
 						if (m_initialized) {
 							if (m_codec != null) {
 								if (m_waveformAnalysed) {
-									int num = -4;
-									if (m_codec.GetSampleCount() * (long)4 >= 0L) {
-										int num2 = m_codec.ReadIQ(data, data.Length);
+									int read = -4;
+									if (m_codec.GetSampleCount() * 4 >= 0L) {
+										read = m_codec.ReadIQ(data, data.Length);
 										if (!string.IsNullOrEmpty(m_hardwareKey)) {
 											Utility.XorArray(data, m_hardwareKey);
 										}
-										num = num2;
 									}
-									result = num;
+									result = read;
 								} else {
 									result = -3;
 								}
@@ -307,13 +289,13 @@ namespace SourceWaveformServices
 						if (m_initialized) {
 							if (m_codec != null) {
 								if (m_waveformAnalysed) {
-									int num = -4;
+									int read = -4;
 									m_codec.GetSampleCount();
 									int length = mkr.Length;
 									if (length >= 0) {
-										num = m_codec.ReadMarkers(mkr, length);
+										read = m_codec.ReadMarkers(mkr, length);
 									}
-									result = num;
+									result = read;
 								} else {
 									result = -3;
 								}
@@ -346,23 +328,22 @@ namespace SourceWaveformServices
 						} catch (Exception ex) {
 							Console.Write("Exception: ");
 							Console.WriteLine(ex.ToString());
-							int num = -1;
-							return num;
+							return -1;
 						}
 						if (m_state != ProcessingState.Idle && m_state != ProcessingState.Completed) {
 							m_codec.Flush();
 						}
 						m_state = ProcessingState.Idle;
-						int num2 = m_codec.InitHeader(rawHdrs);
-						if (num2 < -1) {
-							num2 += -1;
+						int status = m_codec.InitHeader(rawHdrs);
+						if (status < -1) {
+							status += -1;
 						}
-						if (num2 != 0) {
+						if (status != 0) {
 							m_state = ProcessingState.Failed;
 						} else {
 							m_state = ProcessingState.HeaderReady;
 						}
-						result = num2;
+						result = status;
 					} else {
 						result = -2;
 					}
@@ -381,11 +362,11 @@ namespace SourceWaveformServices
 				if (m_initialized) {
 					if (m_codec != null) {
 						if (m_state == ProcessingState.HeaderReady) {
-							int num = m_codec.SetInfo(infoProperty, infoValue);
-							if (num < -1) {
-								num += -2;
+							int status = m_codec.SetInfo(infoProperty, infoValue);
+							if (status < -1) {
+								status += -2;
 							}
-							result = num;
+							result = status;
 						} else {
 							result = -3;
 						}
@@ -408,16 +389,13 @@ namespace SourceWaveformServices
 					if (m_initialized) {
 						if (m_codec != null) {
 							if (m_state == ProcessingState.HeaderReady) {
-								int num = 0;
-								if (m_state == ProcessingState.HeaderReady) {
-									num = m_codec.OpenStream(m_currentGeneratingWfmName, hasMkr, samplePointCount);
-								}
-								if (num != 0) {
+								int status = m_codec.OpenStream(m_currentGeneratingWfmName, hasMkr, samplePointCount);
+								if (status != 0) {
 									m_state = ProcessingState.Failed;
 									result = -4;
 								} else {
 									m_state = ProcessingState.Streaming;
-									result = num;
+									result = status;
 								}
 							} else {
 								result = -3;
@@ -448,31 +426,23 @@ namespace SourceWaveformServices
 									if (m_codec != null) {
 										if (m_state == ProcessingState.HeaderReady || m_state == ProcessingState.Streaming) {
 											if (m_state == ProcessingState.HeaderReady) {
-												byte b2;
-												if (mkr != null) {
-													b2 = 1;
-												} else {
-													b2 = 0;
-												}
-												byte b = b2;
-												if (m_codec.OpenStream(m_currentGeneratingWfmName, (int)b != 0, -1L) != 0) {
+												if (m_codec.OpenStream(m_currentGeneratingWfmName, mkr != null, -1L) != 0) {
 													m_state = ProcessingState.Failed;
-													int num = -4;
-													return num;
+													return -4;
 												}
 											}
-											int num2 = m_codec.AppendData(Idata, Qdata, mkr, finish);
-											if (num2 == 0) {
+											int status = m_codec.AppendData(Idata, Qdata, mkr, finish);
+											if (status == 0) {
 												if (finish) {
 													m_state = ProcessingState.Completed;
 												} else {
 													m_state = ProcessingState.Streaming;
 												}
 											} else {
-												num2 = -5;
+												status = -5;
 												m_state = ProcessingState.Failed;
 											}
-											result = num2;
+											result = status;
 										} else {
 											result = -3;
 										}
@@ -510,31 +480,23 @@ namespace SourceWaveformServices
 							if (m_codec != null) {
 								if (m_state == ProcessingState.HeaderReady || m_state == ProcessingState.Streaming) {
 									if (m_state == ProcessingState.HeaderReady) {
-										byte b2;
-										if (mkr != null) {
-											b2 = 1;
-										} else {
-											b2 = 0;
-										}
-										byte b = b2;
-										if (m_codec.OpenStream(m_currentGeneratingWfmName, (int)b != 0, -1L) != 0) {
+										if (m_codec.OpenStream(m_currentGeneratingWfmName, mkr != null, -1L) != 0) {
 											m_state = ProcessingState.Failed;
-											int num = -4;
-											return num;
+											return -4;
 										}
 									}
-									int num2 = m_codec.AppendData(data, mkr, finish);
-									if (num2 == 0) {
+									int status = m_codec.AppendData(data, mkr, finish);
+									if (status == 0) {
 										if (finish) {
 											m_state = ProcessingState.Completed;
 										} else {
 											m_state = ProcessingState.Streaming;
 										}
 									} else {
-										num2 = -5;
+										status = -5;
 										m_state = ProcessingState.Failed;
 									}
-									result = num2;
+									result = status;
 								} else {
 									result = -3;
 								}
@@ -699,8 +661,7 @@ namespace SourceWaveformServices
 					result = false;
 				} else {
 					m_codec = CreateCodec();
-					byte b = (byte)((m_codec != null) ? 1 : 0);
-					result = (b != 0);
+					result = m_codec != null;
 				}
 			}
 			return result;
@@ -710,17 +671,17 @@ namespace SourceWaveformServices
 		{
 			ICodecBridge result;
 			using (new MutexLock(LicenseManager.SyncMutex)) {
-				ICodecBridge clientFactory = null;
+				ICodecBridge codec = null;
 				if (m_initialized) {
 					if (m_licenseType == AcclLicenseType.NodeLockOnlyLicense) {
-						clientFactory = new NodeLockDecoder(m_connectivity);
+						codec = new NodeLockDecoder(m_connectivity);
 					} else {
 						if (m_licenseType == AcclLicenseType.NodeLockFloatingLicense) {
-							clientFactory = new NativeDecoder(m_connectivity);
+							codec = new NativeDecoder(m_connectivity);
 						}
 					}
 				}
-				result = clientFactory;
+				result = codec;
 			}
 			return result;
 		}
@@ -786,30 +747,29 @@ namespace SourceWaveformServices
 							wfmInfo.HeaderLength = -1;
 							wfmInfo.IqDataLength = -1L;
 							wfmInfo.MarkerLength = -1L;
-							int num = m_codec.OpenWaveform(wfmFile, m_hardwareKey);
-							if (num == -11) {
-								for (int i = 0; i < 3; i = 1 + i) {
+							int status = m_codec.OpenWaveform(wfmFile, m_hardwareKey);
+							if (status == -11) {
+								for (int i = 0; i < 3; i++) {
 									EnsureCodec();
-									num = m_codec.OpenWaveform(wfmFile, m_hardwareKey);
-									if (num != -11) {
+									status = m_codec.OpenWaveform(wfmFile, m_hardwareKey);
+									if (status != -11) {
 										break;
 									}
 								}
 							}
-							if (num == 0) {
-								int num2 = m_codec.GetHeaderLength();
-								if (num2 > 0) {
-									byte[] array = hdrRaw;
-									if (array == null || array.Length < num2) {
-										hdrRaw = new byte[num2];
+							if (status == 0) {
+								int headerLength = m_codec.GetHeaderLength();
+								if (headerLength > 0) {
+									if (hdrRaw == null || hdrRaw.Length < headerLength) {
+										hdrRaw = new byte[headerLength];
 									}
-									m_codec.ReadRawHeader(hdrRaw, num2);
+									m_codec.ReadRawHeader(hdrRaw, headerLength);
 								}
 								wfmInfo.FormatValid = true;
 								wfmInfo.HeaderLength = m_codec.GetHeaderLength();
-								long num3 = m_codec.GetSampleCount();
-								wfmInfo.IqDataLength = num3;
-								wfmInfo.MarkerLength = num3;
+								long sampleCount = m_codec.GetSampleCount();
+								wfmInfo.IqDataLength = sampleCount;
+								wfmInfo.MarkerLength = sampleCount;
 								if (hdrDscrpt != null) {
 									hdrDscrpt.SupportsTcaLicensing = m_codec.GetSupportsTcaLicensing();
 									hdrDscrpt.SampleRate = m_codec.GetSampleRate();
@@ -838,12 +798,11 @@ namespace SourceWaveformServices
 								}
 								m_waveformAnalysed = true;
 							}
-							num = -num;
-							if (num > 0) {
-								num = (num + 10) / 10;
+							status = -status;
+							if (status > 0) {
+								status = (status + 10) / 10;
 							}
-							int num4 = -num;
-							result = num4;
+							result = -status;
 						} else {
 							result = -1;
 						}
@@ -865,20 +824,20 @@ namespace SourceWaveformServices
 				','
 			};
 			string name = args.Name;
-			string text = name.Split(separator)[0] + ".dll";
+			string fileName = name.Split(separator)[0] + ".dll";
 			Assembly executingAssembly = Assembly.GetExecutingAssembly();
-			string text2;
+			string path;
 			if (executingAssembly != null) {
-				text2 = Path.Combine(Path.GetDirectoryName(executingAssembly.Location), text);
+				path = Path.Combine(Path.GetDirectoryName(executingAssembly.Location), fileName);
 			} else {
-				text2 = Path.GetFullPath(text);
+				path = Path.GetFullPath(fileName);
 			}
-			if (!File.Exists(text2)) {
+			if (!File.Exists(path)) {
 				result = null;
 			} else {
 				Console.Write("Resolved assembly:    ");
-				Console.WriteLine(text2);
-				Assembly assembly = Assembly.LoadFile(text2);
+				Console.WriteLine(path);
+				Assembly assembly = Assembly.LoadFile(path);
 				if (assembly != null) {
 					AssemblyTracker.TrackAssembly(assembly);
 				}
