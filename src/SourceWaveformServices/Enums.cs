@@ -21,11 +21,6 @@ namespace SourceWaveformServices
 		HeaderReady,
 		Streaming,
 		Completed,
-		Failed,
-		statusIdle = Idle,
-		statusInitHdr = HeaderReady,
-		statusAppenData = Streaming,
-		statusEndWfm = Completed,
-		statusInvalid = Failed
+		Failed
 	}
 }

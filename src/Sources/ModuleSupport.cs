@@ -14,10 +14,10 @@ internal partial class AssemblyTracker
 {
     private static void TrackAssemblyCore( Assembly assembly )
     {
-        if( !m_namespace.Contains(assembly) )
+        if( !m_assemblies.Contains(assembly) )
         {
             TrackLocation(assembly.Location);
-            m_namespace.Add(assembly);
+            m_assemblies.Add(assembly);
         }
     }
 
@@ -27,7 +27,7 @@ internal partial class AssemblyTracker
     }
 
     // fields
-    static readonly List<Assembly> m_namespace = new List<Assembly>();
+    static readonly List<Assembly> m_assemblies = new List<Assembly>();
 }
 
 // Error codes of NativeLoadException; the slot calls hand them on as their (negative) return.
@@ -116,7 +116,7 @@ internal class DisposableCollection : IDisposable
     }	//-----
 }
 
-internal class NativeBuffer2 : NativeResourceBase, IDisposable
+internal class NativeBufferHolder : NativeResourceBase, IDisposable
 {
 
     // destructor

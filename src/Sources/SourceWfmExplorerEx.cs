@@ -64,7 +64,7 @@ namespace SourceWaveformServices
         public SourceWfmExplorerEx(string wfmFile)
         {
             m_isAnalysed = false;
-            m_curWfmStatus = ProcessingState.statusIdle;
+            m_curWfmStatus = ProcessingState.Idle;
             m_WfmPath = wfmFile;
             m_ifObj = getWfmFileObject();
         }
@@ -251,21 +251,21 @@ namespace SourceWaveformServices
                 }            
 
                 // 更改文件状态
-                if( m_curWfmStatus != ProcessingState.statusIdle && m_curWfmStatus != ProcessingState.statusEndWfm ) 
+                if( m_curWfmStatus != ProcessingState.Idle && m_curWfmStatus != ProcessingState.Completed ) 
                 {
                     m_ifObj.Flush();
                 }
-                m_curWfmStatus = ProcessingState.statusIdle;
+                m_curWfmStatus = ProcessingState.Idle;
                 int retVal = m_ifObj.InitHeader(rawHdrs);
                 if( retVal < -1 )
                     retVal += -1;
                 if( retVal != 0 )
                 {
-                    m_curWfmStatus = ProcessingState.statusInvalid;
+                    m_curWfmStatus = ProcessingState.Failed;
                     return retVal;
                 }
                 // 新的制作波形头成功
-                m_curWfmStatus = ProcessingState.statusInitHdr;
+                m_curWfmStatus = ProcessingState.HeaderReady;
 
                 return retVal;
             }
@@ -283,18 +283,18 @@ namespace SourceWaveformServices
                 ICodecBridge	wfmObj = m_ifObj;
                 if( wfmObj == null )
                     return -2;
-                if( m_curWfmStatus != ProcessingState.statusInitHdr )  
+                if( m_curWfmStatus != ProcessingState.HeaderReady )  
                     return -3;
 
                 // 重点打开句柄（原来是"分析"的，要变成"附加"状态）
                 if( wfmObj.OpenStream(m_WfmPath, true, samplePointCount) != 0 )
                 {
-                    m_curWfmStatus = ProcessingState.statusInvalid;
+                    m_curWfmStatus = ProcessingState.Failed;
                     return -4;
                 }
 
                 // 状态变更为"附加"中
-                m_curWfmStatus = ProcessingState.statusAppenData;
+                m_curWfmStatus = ProcessingState.Streaming;
                 return 0;
                 }
         }   //-----
@@ -309,8 +309,8 @@ namespace SourceWaveformServices
                 ICodecBridge	wfmObj = m_ifObj;
                 if( wfmObj == null )
                     return -2;            
-                // 只能在已经“初始化头”(statusInitHdr)完毕后，重写信息
-                if( m_curWfmStatus != ProcessingState.statusInitHdr )  
+                // 只能在已经“初始化头”(HeaderReady)完毕后，重写信息
+                if( m_curWfmStatus != ProcessingState.HeaderReady )  
                     return -3;        
 
                 int retVal = wfmObj.SetInfo(infoProperty, infoValue);
@@ -337,17 +337,17 @@ namespace SourceWaveformServices
                 ICodecBridge	wfmObj = m_ifObj;
                 if( wfmObj == null )
                     return -2;            
-                if( m_curWfmStatus != ProcessingState.statusInitHdr &&
-                    m_curWfmStatus != ProcessingState.statusAppenData)  
+                if( m_curWfmStatus != ProcessingState.HeaderReady &&
+                    m_curWfmStatus != ProcessingState.Streaming)  
                     return -3;
 
-                if( m_curWfmStatus == ProcessingState.statusInitHdr )
+                if( m_curWfmStatus == ProcessingState.HeaderReady )
                 {
                     byte    marker = ( mkr == null ? (byte)0 : (byte)1); // 为附加 Marker 选项。
                     // 重点打开句柄（原来是"分析"的，要变成"附加"状态）
                     if( wfmObj.OpenStream(m_WfmPath, marker != 0, 0) != 0 )
                     {
-                        m_curWfmStatus = ProcessingState.statusInvalid;
+                        m_curWfmStatus = ProcessingState.Failed;
                         return -4;
                     }
                 }
@@ -358,16 +358,16 @@ namespace SourceWaveformServices
                 {
                     // 若在最后，则标记为结束
                     if( finish )
-                        m_curWfmStatus = ProcessingState.statusEndWfm;
+                        m_curWfmStatus = ProcessingState.Completed;
                     else
-                        m_curWfmStatus = ProcessingState.statusAppenData;
+                        m_curWfmStatus = ProcessingState.Streaming;
                 }
                 else
                 {
                     retVal = -5;
 
                     // 状态变更为出错
-                    m_curWfmStatus = ProcessingState.statusInvalid;
+                    m_curWfmStatus = ProcessingState.Failed;
                 }
 
                 return retVal;
@@ -381,8 +381,8 @@ namespace SourceWaveformServices
                 // 输入的参数，并检查是否合法
                 if( data == null )
                     return -1;
-                int hasData = data.Length;
-                if( hasData <= 0 || hasData % 4 != 0 ) 
+                int length = data.Length;
+                if( length <= 0 || length % 4 != 0 ) 
                     return -1; 
 
                 if( !SourceWfmExplorer.IsAcclInitialized() )
@@ -390,16 +390,16 @@ namespace SourceWaveformServices
                 ICodecBridge	wfmObj = m_ifObj;
                 if( wfmObj == null )
                     return -2;            
-                if( m_curWfmStatus != ProcessingState.statusInitHdr &&
-                    m_curWfmStatus != ProcessingState.statusAppenData)  
+                if( m_curWfmStatus != ProcessingState.HeaderReady &&
+                    m_curWfmStatus != ProcessingState.Streaming)  
                     return -3;
 
-                if( m_curWfmStatus == ProcessingState.statusInitHdr )
+                if( m_curWfmStatus == ProcessingState.HeaderReady )
                 {
                     // 重点打开句柄（原来是"分析"的，要变成"附加"状态）
                     if( wfmObj.OpenStream(m_WfmPath, true, 0) != 0 )
                     {
-                        m_curWfmStatus = ProcessingState.statusInvalid;
+                        m_curWfmStatus = ProcessingState.Failed;
                         return -4;
                     }
                 }
@@ -410,16 +410,16 @@ namespace SourceWaveformServices
                 {
                     // 若在最后，则标记为结束
                     if( finish )
-                        m_curWfmStatus = ProcessingState.statusEndWfm;
+                        m_curWfmStatus = ProcessingState.Completed;
                     else
-                        m_curWfmStatus = ProcessingState.statusAppenData;
+                        m_curWfmStatus = ProcessingState.Streaming;
                 }
                 else
                 {
                     retVal = -5;
 
                     // 状态变更为出错
-                    m_curWfmStatus = ProcessingState.statusInvalid;
+                    m_curWfmStatus = ProcessingState.Failed;
                 }
                 return retVal;
             }
