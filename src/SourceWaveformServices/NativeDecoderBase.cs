@@ -20,7 +20,7 @@ internal unsafe partial class NativeDecoderBase : ICodecBridge, IDisposable
         disposed = false;
         decoder = null;
 
-        HeaderValues* parameterBlock = (HeaderValues*)Module1.AllocateMemory(1600ul);
+        HeaderValues* parameterBlock = (HeaderValues*)Module1.AllocateMemory((ulong)sizeof(HeaderValues));
         bool parametersConstructed = false;
         try
         {
@@ -38,7 +38,7 @@ internal unsafe partial class NativeDecoderBase : ICodecBridge, IDisposable
         isOpen = false;
         header = null;
 
-        HeaderValues* settingsBlock = (HeaderValues*)Module1.AllocateMemory(1600ul);
+        HeaderValues* settingsBlock = (HeaderValues*)Module1.AllocateMemory((ulong)sizeof(HeaderValues));
         bool settingsConstructed = false;
         try
         {
